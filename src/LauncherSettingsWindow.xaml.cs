@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TalneVio.App;
+
+internal partial class LauncherSettingsWindow : Window
+{
+}
