@@ -42,7 +42,21 @@ internal sealed record GroupDriveAccess(
     string Url,
     string Username,
     string Password,
-    DateTimeOffset ExpiresAt);
+    DateTimeOffset ExpiresAt)
+{
+    /// <summary>The WebDAV root of the drive's server, the part the mapping authenticates against.</summary>
+    public string ServicePath
+    {
+        get
+        {
+            var uri = new Uri(Url);
+            return $@"\\{uri.Host}{(uri.Scheme == Uri.UriSchemeHttps ? "@SSL" : "")}{(uri.IsDefaultPort ? "" : "@" + uri.Port)}\DavWWWRoot";
+        }
+    }
+
+    /// <summary>The UNC form of Url that Windows maps through WebClient: \\host@SSL[@port]\DavWWWRoot\path.</summary>
+    public string UncPath => ServicePath + Uri.UnescapeDataString(new Uri(Url).AbsolutePath).TrimEnd('/').Replace('/', '\\');
+}
 
 /// <summary>
 /// The exception message is the code itself, so Message and Code always hold the same string.

@@ -2,7 +2,7 @@ namespace TalneVio.App;
 
 internal static class LoginCodeInput
 {
-    internal static (string Formatted, int Caret, bool Complete) Normalize(string input, int caretIndex)
+    internal static (string Text, int CaretIndex, bool CanLogin) Normalize(string input, int caretIndex)
     {
         int caret = Math.Clamp(caretIndex, 0, input.Length);
         string letters = new(input.Where(char.IsAsciiLetter).Take(6).Select(char.ToLowerInvariant).ToArray());

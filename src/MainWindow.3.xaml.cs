@@ -75,37 +75,37 @@ public partial class MainWindow : Window
         {
             code = error.Code;
             ShowCandidateProfile(null);
-            SetStatus("Sesja wygasła. Zaloguj się ponownie.", error: true);
+            SetStatus("Sesja wygasła. Zaloguj się ponownie.", isError: true);
         }
         catch (CandidateAuthException error) when (error.Code == "GROUP_DRIVE_NOT_ASSIGNED")
         {
             code = error.Code;
-            SetStatus("Brak dysku dla najbliższej grupy zajęciowej.", error: true);
+            SetStatus("Brak dysku dla najbliższej grupy zajęciowej.", isError: true);
         }
         catch (InvalidOperationException error) when (error.Message.StartsWith("Usługa Windows WebClient", StringComparison.Ordinal))
         {
-            SetStatus(error.Message, error: true);
+            SetStatus(error.Message, isError: true);
         }
         catch (System.ComponentModel.Win32Exception error) when (error.NativeErrorCode == 1223 && stage == "webclient-config")
         {
-            SetStatus("Anulowano zmianę ustawienia Windows WebClient.", error: true);
+            SetStatus("Anulowano zmianę ustawienia Windows WebClient.", isError: true);
         }
         catch (System.ComponentModel.Win32Exception error)
         {
-            SetStatus($"Windows nie połączył dysku grupowego (kod {error.NativeErrorCode}).", error: true);
+            SetStatus($"Windows nie połączył dysku grupowego (kod {error.NativeErrorCode}).", isError: true);
         }
         catch (IOException error)
         {
-            SetStatus(error.Message, error: true);
+            SetStatus(error.Message, isError: true);
         }
         catch (CandidateAuthException error)
         {
             code = error.Code;
-            SetStatus($"Usługa dysku grupowego zwróciła błąd ({error.Code}).", error: true);
+            SetStatus($"Usługa dysku grupowego zwróciła błąd ({error.Code}).", isError: true);
         }
         catch (Exception)
         {
-            SetStatus($"Nie udało się połączyć z dyskiem grupowym (etap: {stage}).", error: true);
+            SetStatus($"Nie udało się połączyć z dyskiem grupowym (etap: {stage}).", isError: true);
         }
         finally
         {
@@ -209,7 +209,7 @@ public partial class MainWindow : Window
         // with no audit entry, because the audit only runs inside the try below.
         if (decision.Action == ScratchLaunchAction.NeedsAuthLogin || _candidateAuth is null || decision.Mode is null)
         {
-            SetStatus("Nie udało się odświeżyć sesji Scratch. Połącz się z internetem i uruchom aplikację ponownie.", error: true);
+            SetStatus("Nie udało się odświeżyć sesji Scratch. Połącz się z internetem i uruchom aplikację ponownie.", isError: true);
             return;
         }
         const string unavailable = "SCRATCH_LAUNCH_UNAVAILABLE";
@@ -235,27 +235,27 @@ public partial class MainWindow : Window
         {
             auditCode = error.Code;
             ShowCandidateProfile(null);
-            SetStatus("Sesja wygasła. Zaloguj się ponownie.", error: true);
+            SetStatus("Sesja wygasła. Zaloguj się ponownie.", isError: true);
         }
         catch (CandidateAuthException error) when (error.Code is "STARTER_UNAVAILABLE" or "STARTER_UNSUPPORTED")
         {
             auditCode = error.Code;
-            SetStatus("Projekt startowy dla najbliższych zajęć nie może zostać otwarty.", error: true);
+            SetStatus("Projekt startowy dla najbliższych zajęć nie może zostać otwarty.", isError: true);
         }
         catch (InvalidOperationException error) when (error.Message == "DEFAULT_BROWSER_BOOTSTRAP_TIMEOUT")
         {
             // The marker text in the exception message becomes the audit code.
             auditCode = error.Message;
-            SetStatus("Przeglądarka nie potwierdziła otwarcia Scratch. Kliknij „Otwórz” ponownie.", error: true);
+            SetStatus("Przeglądarka nie potwierdziła otwarcia Scratch. Kliknij „Otwórz” ponownie.", isError: true);
         }
         catch (CandidateAuthException error)
         {
             auditCode = error.Code;
-            SetStatus($"Nie udało się otworzyć Scratch ({error.Code}). Spróbuj ponownie później.", error: true);
+            SetStatus($"Nie udało się otworzyć Scratch ({error.Code}). Spróbuj ponownie później.", isError: true);
         }
         catch (Exception)
         {
-            SetStatus("Nie udało się otworzyć zalogowanego Scratch. Spróbuj ponownie później.", error: true);
+            SetStatus("Nie udało się otworzyć zalogowanego Scratch. Spróbuj ponownie później.", isError: true);
         }
         finally
         {

@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         if (decision.Action != ScratchLaunchAction.OpenAuthenticated ||
             _candidateAuth is null || decision.Mode is null)
         {
-            SetStatus("Nie udało się odświeżyć sesji ScratchJr. Połącz się z internetem i uruchom aplikację ponownie.", isBusy: false, isWarning: true);
+            SetStatus("Nie udało się odświeżyć sesji ScratchJr. Połącz się z internetem i uruchom aplikację ponownie.", showProgress: false, isError: true);
             return;
         }
 
@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         LogoutButton.IsEnabled = false;
         try
         {
-            SetStatus("Otwieranie ScratchJr…", isBusy: true);
+            SetStatus("Otwieranie ScratchJr…", showProgress: true);
             var result = await _candidateAuth.CreateScratchJrLaunchAsync(
                 decision.Mode.Value,
                 decision.LessonId,
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
             status = "success";
             SetStatus(decision.Mode == ScratchLaunchMode.SessionWithStarterProject
                 ? "ScratchJr otwarto z projektem startowym."
-                : "ScratchJr otwarto na zalogowanym koncie.", isBusy: false);
+                : "ScratchJr otwarto na zalogowanym koncie.", showProgress: false);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
         {
@@ -77,27 +77,27 @@ public partial class MainWindow : Window
             error = exception.Code;
             // An expired session clears the shown profile but keeps stored execution state. Only
             // the display falls back to signed out.
-            ShowCandidateProfile(null, tokensReset: false, clearExecutionState: false);
-            SetStatus("Sesja wygasła. Zaloguj się ponownie.", isBusy: false, isWarning: true);
+            ShowCandidateProfile(null, false);
+            SetStatus("Sesja wygasła. Zaloguj się ponownie.", showProgress: false, isError: true);
         }
         catch (CandidateAuthException exception) when (exception.Code is "STARTER_UNAVAILABLE" or "STARTER_UNSUPPORTED")
         {
             error = exception.Code;
-            SetStatus("Projekt startowy dla najbliższych zajęć nie może zostać otwarty w ScratchJr.", isBusy: false, isWarning: true);
+            SetStatus("Projekt startowy dla najbliższych zajęć nie może zostać otwarty w ScratchJr.", showProgress: false, isError: true);
         }
         catch (InvalidOperationException exception) when (exception.Message == "DEFAULT_BROWSER_BOOTSTRAP_TIMEOUT")
         {
             error = exception.Message;
-            SetStatus("Przeglądarka nie potwierdziła otwarcia ScratchJr. Kliknij „Otwórz” ponownie.", isBusy: false, isWarning: true);
+            SetStatus("Przeglądarka nie potwierdziła otwarcia ScratchJr. Kliknij „Otwórz” ponownie.", showProgress: false, isError: true);
         }
         catch (CandidateAuthException exception)
         {
             error = exception.Code;
-            SetStatus($"Nie udało się otworzyć ScratchJr ({exception.Code}). Spróbuj ponownie później.", isBusy: false, isWarning: true);
+            SetStatus($"Nie udało się otworzyć ScratchJr ({exception.Code}). Spróbuj ponownie później.", showProgress: false, isError: true);
         }
         catch (Exception)
         {
-            SetStatus("Nie udało się otworzyć zalogowanego ScratchJr. Spróbuj ponownie później.", isBusy: false, isWarning: true);
+            SetStatus("Nie udało się otworzyć zalogowanego ScratchJr. Spróbuj ponownie później.", showProgress: false, isError: true);
         }
         finally
         {

@@ -439,7 +439,7 @@ namespace TalneVio.App
             _profileRefreshTimer.Stop();
             _profileRefreshTimer.Start();
         }
-        private void ShowCandidateProfile(CandidateProfile? profile, bool offline, bool refreshing = false)
+        private void ShowCandidateProfile(CandidateProfile? profile, bool offline = false, bool refreshing = false)
         {
             // App Inventor credentials are closed unless the profile is a student with a live
             // session from the same session generation the credentials were issued for.

@@ -90,7 +90,7 @@ public partial class MainWindow : Window
         if (confirmed != true)
         {
             SetStatus("Anulowano naprawę Minecraft Education.");
-            await RecordAsync("minecraft-education", "minecraft_repair", "cancelled", duration: 0);
+            await RecordAsync("minecraft-education", "minecraft_repair", "cancelled", durationMs: 0);
             return;
         }
 
@@ -393,7 +393,7 @@ public partial class MainWindow : Window
                         : null;
                     _learningEnvironment.LaunchOwn(_settings.ApplyVsCodeSettings, ownAdditionalSettingsPath);
                     SetStatus("Uruchomiono własną instalację Visual Studio Code.");
-                    await RecordAsync("vscode", "component_launch", "success", duration: stopwatch.ElapsedMilliseconds);
+                    await RecordAsync("vscode", "component_launch", "success", durationMs: stopwatch.ElapsedMilliseconds);
                     return;
                 }
             }
@@ -418,7 +418,7 @@ public partial class MainWindow : Window
                 : null;
             _learningEnvironment.Launch(_settings.ApplyVsCodeSettings, additionalSettingsPath);
             SetStatus("Uruchomiono Visual Studio Code.");
-            await RecordAsync("vscode", "component_launch", "success", duration: stopwatch.ElapsedMilliseconds);
+            await RecordAsync("vscode", "component_launch", "success", durationMs: stopwatch.ElapsedMilliseconds);
         }
         catch (Exception error)
         {

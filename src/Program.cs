@@ -5,7 +5,7 @@ using TalneVio.App.Core;
 
 namespace TalneVio.App;
 
-internal sealed class LearningEnvironmentService : IDisposable
+internal sealed partial class LearningEnvironmentService : IDisposable
 {
     private const int ProjectVersion = 3;
     private const string SchoolScriptsDirectory = @"C:\Users\Kursant\Desktop\Skrypty";
