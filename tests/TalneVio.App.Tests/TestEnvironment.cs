@@ -13,6 +13,7 @@ internal static class TestEnvironment
     {
         var home = Directory.CreateTempSubdirectory("teldaro-tests-").FullName;
         Environment.SetEnvironmentVariable("HOME", home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        // .NET reports a special folder only once it exists.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, ".local", "share")).FullName);
     }
 }
