@@ -368,7 +368,7 @@ internal sealed partial class LearningEnvironmentService : IDisposable
 
         try
         {
-            using var response = await _http.GetAsync(asset.Url, HttpCompletionOption.ResponseHeadersRead,
+            using var response = await _http.GetAsync(AppConfiguration.Remote(asset.Url), HttpCompletionOption.ResponseHeadersRead,
             cancellationToken);
             response.EnsureSuccessStatusCode();
             // Size caps per asset: the school package may reach 2.5 GB, the SDK 400 MB, anything
