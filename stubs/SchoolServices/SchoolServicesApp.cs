@@ -11,6 +11,7 @@ public static class SchoolServicesApp
         var app = builder.Build();
         var data = new StandInData(Path.GetFullPath(dataDirectory));
         app.MapVsCodeRoutes(data);
+        app.MapMCreatorRoutes(data);
         return app;
     }
 }
