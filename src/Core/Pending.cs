@@ -51,26 +51,6 @@ namespace TalneVio.App.Core
         public static Task WaitForBrowserAsync(CancellationToken cancellationToken) => throw new NotImplementedException();
     }
 
-    // ---- Telemetry and managed assets (issue 4) ----
-
-    internal sealed class TelemetryClient(HttpClient http)
-    {
-        public Task FlushAsync(bool telemetryEnabled) => throw new NotImplementedException();
-    }
-
-    internal enum ManagedAssetKind
-    {
-        MinecraftOptionsTemplate,
-        RobloxSettings,
-        VsCodeSettings,
-        DefaultWorld,
-    }
-
-    internal sealed class ManagedAssetService(HttpClient http)
-    {
-        public Task<string> GetAsync(ManagedAssetKind kind, CancellationToken cancellationToken) => throw new NotImplementedException();
-    }
-
     // ---- Sign-in and the session (issue 5) ----
 
     /// <summary>The following lesson's tools, shown beside the next lesson's.</summary>
