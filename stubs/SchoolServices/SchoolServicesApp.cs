@@ -12,6 +12,7 @@ public static class SchoolServicesApp
         var data = new StandInData(Path.GetFullPath(dataDirectory));
         app.MapVsCodeRoutes(data);
         app.MapMCreatorRoutes(data);
+        app.MapTelemetryRoutes(data);
         return app;
     }
 }
