@@ -112,7 +112,11 @@ public partial class MainWindow : Window
     private void Window_PreviewMouseWheel(object? sender, EventArgs e) => FitToWorkArea();
     private void OverlayLayout_Changed(object sender, SizeChangedEventArgs e) => ScheduleProportionalFit();
     private void CardsScrollViewer_ScrollChanged(object sender, ScrollChangedEventArgs e) => ScheduleProportionalFit();
-    private void AllToolsToggle_CheckedChanged(object sender, RoutedEventArgs e) => ScheduleProportionalFit();
+    private void AllToolsToggle_CheckedChanged(object sender, RoutedEventArgs e)
+    {
+        _showAllTools = AllToolsToggle.IsChecked == true;
+        RefreshToolLayout(_lessonDataLive);
+    }
 
     private void Window_Closed(object? sender, EventArgs e)
     {
@@ -120,6 +124,7 @@ public partial class MainWindow : Window
         _statusExpiryTimer.Stop();
         _profileRefreshTimer.Stop();
         _schoolUpdateTimer.Stop();
+        _schoolRefreshTimer.Stop();
         CloseAppInventorCredentials();
         // Cancelled before the services are disposed, so work still using them is told to stop
         // first.
