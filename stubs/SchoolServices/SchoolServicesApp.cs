@@ -13,6 +13,7 @@ public static class SchoolServicesApp
         app.MapVsCodeRoutes(data);
         app.MapMCreatorRoutes(data);
         app.MapTelemetryRoutes(data);
+        app.MapVendorRoutes(data);
         return app;
     }
 }
