@@ -14,7 +14,7 @@ public static class VendorRoutes
         var directory = data.PathOf("vendor");
         // The school vets each vendor file once and publishes its digest. The digests are taken
         // here at start, so a file the vendor host serves changed afterwards no longer verifies.
-        var digests = Directory.EnumerateFiles(directory).ToDictionary(
+        var digests = (Directory.Exists(directory) ? Directory.EnumerateFiles(directory) : []).ToDictionary(
             file => Path.GetFileName(file),
             file => new { sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))), size = new FileInfo(file).Length });
         app.MapGet("/vendor-files/{name}", (string name) => digests.TryGetValue(name, out var digest) ? Results.Ok(digest) : Results.NotFound());
