@@ -63,3 +63,11 @@ internal sealed record MinecraftInstallation(
             StoreInstalled: true);
     }
 }
+
+/// <summary>Desktop wins over Store whenever both editions are present.</summary>
+internal enum MinecraftInstallationKind
+{
+    None,
+    Desktop,
+    Store,
+}
