@@ -1,7 +1,200 @@
+using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text.Json;
 using System.Text.Json.Serialization;
+using TalneVio.App.Core;
 
 namespace TalneVio.App;
+
+/// <summary>
+/// The client of the school's sign-in service, holding the pupil's session. The token is kept in
+/// the state folder, so a new instance (the next start of the launcher) has the session at once and
+/// only needs RestoreAsync to refresh the profile.
+/// </summary>
+internal sealed partial class CandidateAuthApi : IDisposable
+{
+    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private CandidateSavedSession? _session;
+
+    public CandidateAuthApi()
+    {
+        try
+        {
+            _session = JsonSerializer.Deserialize<CandidateSavedSession>(File.ReadAllText(SessionPath), Json);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
+        {
+            // No saved session, or one that cannot be read: the pupil signs in again.
+        }
+        // Until the service answers, the saved identity is all that is known of the profile.
+        CurrentProfile = _session is null ? null : new CandidateProfile(_session.Role, _session.GivenName, null);
+    }
+
+    public bool HasSession => _session is not null;
+
+    /// <summary>True only while the profile is the service's answer to the last login or restore.</summary>
+    public bool IsProfileFresh { get; private set; }
+
+    /// <summary>On a school computer the session is tied to the lesson and ends when the window closes.</summary>
+    public bool SchoolMode { get; } = AppConfiguration.SchoolComputer;
+
+    /// <summary>Changes on every login, logout, end of the session and change of account.</summary>
+    public long SessionGeneration { get; private set; }
+
+    public CandidateProfile? CurrentProfile { get; private set; }
+    public bool LastRestoreUnavailable { get; private set; }
+    public bool LastSchoolSessionEnded { get; private set; }
+
+    private static string SessionPath => Path.Combine(AppConfiguration.StateDirectory, "candidate-session.json");
+
+    public async Task<CandidateProfile> LoginAsync(string code, CancellationToken cancellationToken)
+    {
+        var generation = SessionGeneration;
+        using var response = await SendAsync(HttpMethod.Post, "candidate/auth/login", new { code, schoolComputer = SchoolMode }, null, cancellationToken);
+        var result = await response.Content.ReadFromJsonAsync<CandidateLoginResult>(Json, cancellationToken);
+        // A school close that ran meanwhile has the last word: the new session is not kept.
+        if (generation != SessionGeneration) throw new OperationCanceledException();
+        return await AcceptAsync(result!, DateTimeOffset.UtcNow);
+    }
+
+    public async Task<CandidateProfile?> RestoreAsync(CancellationToken cancellationToken)
+    {
+        LastRestoreUnavailable = LastSchoolSessionEnded = false;
+        if (_session is not { } session) return null;
+        var generation = SessionGeneration;
+        try
+        {
+            using var response = await SendAsync(HttpMethod.Get, "candidate/auth/session", null, session.Token, cancellationToken);
+            var result = await response.Content.ReadFromJsonAsync<CandidateLoginResult>(Json, cancellationToken);
+            return generation == SessionGeneration ? await AcceptAsync(result!, session.LoggedInAtUtc) : null;
+        }
+        catch (CandidateAuthException error) when (error.Code == "AUTH_SERVICE_UNAVAILABLE")
+        {
+            LastRestoreUnavailable = true;
+            IsProfileFresh = false;
+            return CurrentProfile;
+        }
+        catch (CandidateAuthException error) when (error.Code is "SESSION_EXPIRED" or "SCHOOL_SESSION_ENDED")
+        {
+            // SendAsync has already ended the session locally.
+            LastSchoolSessionEnded = error.Code == "SCHOOL_SESSION_ENDED";
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// The session is cleared only once the service has ended it (or no longer knows it), so a
+    /// logout that did not reach the service can be retried.
+    /// </summary>
+    public async Task LogoutAsync(CancellationToken cancellationToken)
+    {
+        if (_session is { } session)
+        {
+            try
+            {
+                using var _ = await SendAsync(HttpMethod.Post, "candidate/auth/logout", null, session.Token, cancellationToken);
+            }
+            catch (CandidateAuthException error) when (error.Code == "SESSION_EXPIRED")
+            {
+            }
+        }
+        ClearSession();
+    }
+
+    /// <summary>
+    /// Runs while the school computer's window closes, after the window's own cancellation: the
+    /// session is dropped locally first, so nothing in flight can bring it back for the next pupil,
+    /// then the service is told within a few seconds of its own.
+    /// </summary>
+    public async Task CloseSchoolSessionAsync()
+    {
+        var token = _session?.Token;
+        try
+        {
+            ClearSession();
+        }
+        finally
+        {
+            if (token is not null)
+            {
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                try
+                {
+                    using var _ = await SendAsync(HttpMethod.Post, "candidate/auth/school-close", null, token, timeout.Token);
+                }
+                catch (Exception error) when (error is not (IOException or UnauthorizedAccessException or OperationCanceledException))
+                {
+                }
+            }
+        }
+    }
+
+    public void Dispose() => _http.Dispose();
+
+    private async Task<CandidateProfile> AcceptAsync(CandidateLoginResult result, DateTimeOffset? loggedInAtUtc)
+    {
+        var saved = new CandidateSavedSession(result.Token, result.Role, result.GivenName, loggedInAtUtc);
+        if (saved != _session)
+        {
+            await AtomicFile.WriteTextAsync(SessionPath, JsonSerializer.Serialize(saved, Json));
+            _session = saved;
+            SessionGeneration++;
+        }
+        CurrentProfile = result.Profile;
+        IsProfileFresh = true;
+        return CurrentProfile;
+    }
+
+    private void ClearSession()
+    {
+        _session = null;
+        CurrentProfile = null;
+        IsProfileFresh = false;
+        SessionGeneration++;
+        File.Delete(SessionPath);
+    }
+
+    /// <summary>
+    /// Sends one request. A failure answers with its code ({"code":"..."}); a service that cannot
+    /// be reached, times out or fails on its side is AUTH_SERVICE_UNAVAILABLE. An ended session is
+    /// dropped here, whichever call found out.
+    /// </summary>
+    private async Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, object? body, string? token, CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(method, new Uri(AppConfiguration.ServiceOrigin, path));
+        if (token is not null) request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body is not null) request.Content = JsonContent.Create(body, options: Json);
+        HttpResponseMessage response;
+        try
+        {
+            response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        }
+        catch (Exception error) when (error is HttpRequestException || error is TaskCanceledException && !cancellationToken.IsCancellationRequested)
+        {
+            throw new CandidateAuthException("AUTH_SERVICE_UNAVAILABLE");
+        }
+        if (response.IsSuccessStatusCode) return response;
+        using (response)
+        {
+            string? code = null;
+            try
+            {
+                if (response.StatusCode < HttpStatusCode.InternalServerError)
+                    code = (await response.Content.ReadFromJsonAsync<ServiceError>(Json, cancellationToken))?.Code;
+            }
+            catch (JsonException)
+            {
+            }
+            code ??= "AUTH_SERVICE_UNAVAILABLE";
+            if (code is "SESSION_EXPIRED" or "SCHOOL_SESSION_ENDED" && token is not null && token == _session?.Token) ClearSession();
+            throw new CandidateAuthException(code);
+        }
+    }
+
+    private sealed record ServiceError(string? Code);
+}
 
 internal sealed record CandidateLoginResult(
     string Token,
