@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TalneVio.App.Core;
@@ -12,7 +13,7 @@ namespace TalneVio.App;
 /// the state folder, so a new instance (the next start of the launcher) has the session at once and
 /// only needs RestoreAsync to refresh the profile.
 /// </summary>
-internal sealed partial class CandidateAuthApi : IDisposable
+internal sealed class CandidateAuthApi : IDisposable
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(30) };
@@ -131,7 +132,75 @@ internal sealed partial class CandidateAuthApi : IDisposable
         }
     }
 
+    public async Task<CandidateLaunch> CreateScratchLaunchAsync(ScratchLaunchMode mode, long? lessonId, CancellationToken cancellationToken)
+        => (await CallAsync<CandidateLaunch>(HttpMethod.Post, "candidate/launches/scratch", new { lessonId = mode == ScratchLaunchMode.LessonStarter ? lessonId : null }, cancellationToken))!;
+
+    public async Task<CandidateLaunch> CreateScratchJrLaunchAsync(ScratchLaunchMode mode, long? lessonId, CancellationToken cancellationToken)
+        => (await CallAsync<CandidateLaunch>(HttpMethod.Post, "candidate/launches/scratchjr", new { lessonId = mode == ScratchLaunchMode.LessonStarter ? lessonId : null }, cancellationToken))!;
+
+    public async Task<MinecraftCodeBuilderLaunch> CreateMinecraftCodeBuilderLaunchAsync(MinecraftCodeBuilderLaunchMode mode, long? lessonId, CancellationToken cancellationToken)
+        => (await CallAsync<MinecraftCodeBuilderLaunch>(HttpMethod.Post, "candidate/launches/code-builder", new { lessonId = mode == MinecraftCodeBuilderLaunchMode.LessonStarter ? lessonId : null }, cancellationToken))!;
+
+    /// <summary>Null when the pupil has no App Inventor password.</summary>
+    public Task<AppInventorCredentials?> GetAppInventorCredentialsAsync(CancellationToken cancellationToken)
+        => CallAsync<AppInventorCredentials>(HttpMethod.Get, "candidate/credentials/app-inventor", null, cancellationToken);
+
+    /// <summary>Null when the service has no Minecraft Education account for the pupil.</summary>
+    public Task<MinecraftEducationCredentials?> GetMinecraftEducationCredentialsAsync(CancellationToken cancellationToken)
+        => CallAsync<MinecraftEducationCredentials>(HttpMethod.Get, "candidate/credentials/minecraft-education", null, cancellationToken);
+
+    public async Task<GroupDriveAccess> CreateGroupDriveAccessAsync(long? groupId, CancellationToken cancellationToken)
+        => (await CallAsync<GroupDriveAccess>(HttpMethod.Post, "candidate/group-drives/access", new { groupId }, cancellationToken))!;
+
+    /// <summary>The lesson's starter world, saved as a .mcworld so that opening it imports it into Minecraft Education.</summary>
+    public Task<string> DownloadMinecraftWorldAsync(long lessonId, CancellationToken cancellationToken)
+        => DownloadStarterAsync(lessonId, "minecraft-world", Path.Combine(AppConfiguration.StateDirectory, "worlds"), $"lesson-{lessonId}.mcworld", cancellationToken);
+
+    /// <summary>The lesson's starter project, saved under the pupil's Documents with the name the service gives it.</summary>
+    public Task<string> DownloadStarterProjectAsync(long lessonId, CancellationToken cancellationToken)
+        => DownloadStarterAsync(lessonId, "project", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "TeldaRo"), null, cancellationToken);
+
     public void Dispose() => _http.Dispose();
+
+    /// <summary>A call on behalf of the session; 204 No Content answers null.</summary>
+    private async Task<T?> CallAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
+    {
+        var token = _session?.Token ?? throw new CandidateAuthException("SESSION_EXPIRED");
+        using var response = await SendAsync(method, path, body, token, cancellationToken);
+        return response.StatusCode == HttpStatusCode.NoContent ? default : await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken);
+    }
+
+    /// <summary>
+    /// Downloads the file the service describes next to the target and moves it into place only
+    /// once its size and SHA-256 match the description.
+    /// </summary>
+    private async Task<string> DownloadStarterAsync(long lessonId, string kind, string directory, string? fileName, CancellationToken cancellationToken)
+    {
+        var path = $"candidate/lessons/{lessonId}/starters/{kind}";
+        var starter = (await CallAsync<StarterFile>(HttpMethod.Get, path, null, cancellationToken))!;
+        var target = Path.Combine(Directory.CreateDirectory(directory).FullName, fileName ?? Path.GetFileName(starter.FileName));
+        var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
+        try
+        {
+            using (var response = await SendAsync(HttpMethod.Get, path + "/file", null, _session?.Token, cancellationToken))
+            await using (var output = File.Create(temporary))
+            {
+                await response.Content.CopyToAsync(output, cancellationToken);
+            }
+            await using (var input = File.OpenRead(temporary))
+            {
+                var sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken));
+                if (input.Length != starter.Size || !sha256.Equals(starter.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new CandidateAuthException("STARTER_HASH_MISMATCH");
+            }
+            File.Move(temporary, target, overwrite: true);
+            return target;
+        }
+        finally
+        {
+            File.Delete(temporary);
+        }
+    }
 
     private async Task<CandidateProfile> AcceptAsync(CandidateLoginResult result, DateTimeOffset? loggedInAtUtc)
     {
@@ -194,6 +263,8 @@ internal sealed partial class CandidateAuthApi : IDisposable
     }
 
     private sealed record ServiceError(string? Code);
+
+    private sealed record StarterFile(string FileName, long Size, string Sha256);
 }
 
 internal sealed record CandidateLoginResult(

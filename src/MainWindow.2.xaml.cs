@@ -120,6 +120,7 @@ public partial class MainWindow : Window
         _statusExpiryTimer.Stop();
         _profileRefreshTimer.Stop();
         _schoolUpdateTimer.Stop();
+        _schoolRefreshTimer.Stop();
         CloseAppInventorCredentials();
         // Cancelled before the services are disposed, so work still using them is told to stop
         // first.

@@ -61,7 +61,7 @@ public partial class MainWindow : Window
             // access is reassigned.
             var opened = access;
             var cancellationToken = _lifetime.Token;
-            await Task.Run(() => _groupDrive.MapAndOpen(opened.UncPath, opened.ServicePath), cancellationToken);
+            await Task.Run(() => _groupDrive.MapAndOpen(opened.UncPath, opened.ServicePath, opened.Username, opened.Password), cancellationToken);
             auditStatus = "success";
             SetStatus("Otworzono dysk grupowy w Eksploratorze plików.");
         }

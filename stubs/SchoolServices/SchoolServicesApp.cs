@@ -11,6 +11,7 @@ public static class SchoolServicesApp
         var app = builder.Build();
         var data = new StandInData(Path.GetFullPath(dataDirectory));
         app.MapAuthRoutes(data);
+        app.MapLessonRoutes(data);
         return app;
     }
 }
