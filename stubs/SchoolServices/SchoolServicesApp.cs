@@ -14,6 +14,8 @@ public static class SchoolServicesApp
         app.MapMCreatorRoutes(data);
         app.MapTelemetryRoutes(data);
         app.MapVendorRoutes(data);
+        app.MapAuthRoutes(data);
+        app.MapLessonRoutes(data);
         return app;
     }
 }

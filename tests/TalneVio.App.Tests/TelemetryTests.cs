@@ -14,7 +14,7 @@ public sealed class TelemetryTests
     {
         var origin = StandIn.Origin.ToString();
         using var http = new HttpClient();
-        var down = StandIn.StartSeparate(Directory.CreateTempSubdirectory("teldaro-down-").FullName);
+        var down = StandIn.StartSeparate(StandIn.DataDirectory);
         var downOrigin = down.Urls.First();
         await down.StopAsync();
         await down.DisposeAsync();
