@@ -10,6 +10,7 @@ public static class SchoolServicesApp
         builder.Logging.ClearProviders();
         var app = builder.Build();
         var data = new StandInData(Path.GetFullPath(dataDirectory));
+        app.MapCatalogRoutes(data);
         return app;
     }
 }

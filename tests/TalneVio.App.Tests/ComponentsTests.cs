@@ -1,0 +1,202 @@
+using System.Reflection;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using TalneVio.App.Core;
+
+namespace TalneVio.App.Tests;
+
+public sealed class ComponentsTests
+{
+    private const string CodeBuilder = "minecraft-codebuilder";
+    private const string Connect = "parsec-zerotier";
+    private static readonly Func<string, CancellationToken, Task> NoStage = (_, _) => Task.CompletedTask;
+
+    /// <summary>A private components folder for each test, against the stand-in's catalog.</summary>
+    private static LauncherRuntime FreshRuntime()
+    {
+        _ = StandIn.Origin;
+        if (Directory.Exists(AppConfiguration.ComponentsDirectory)) Directory.Delete(AppConfiguration.ComponentsDirectory, recursive: true);
+        return new LauncherRuntime();
+    }
+
+    [Fact]
+    public async Task TheUpdatedChildReadsItsUpdateResultsAndRefusesAMalformedOne()
+    {
+        // The child is the process the handoff names as versions\<x.y.z>\TeldaRo.exe, which a test
+        // host cannot be, so the nonce that HandleStartupAsync(["--updated-from", nonce]) sets is
+        // set directly; everything after it is SelfInstallService's own.
+        var nonce = Guid.NewGuid().ToString("N");
+        var pendingNonce = typeof(SelfInstallService).GetField("_pendingUpdateNonce", BindingFlags.NonPublic | BindingFlags.Static)!;
+        string Result(string attempt, string outcome) => Path.Combine(AppConfiguration.StateDirectory, $"update-result-{attempt}-{outcome}.json");
+        pendingNonce.SetValue(null, nonce);
+        try
+        {
+            await File.WriteAllTextAsync(Result(nonce, "marker_seen"), JsonSerializer.Serialize(new { AttemptId = Guid.ParseExact(nonce, "N"), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 840, Outcome = "marker_seen" }));
+            await File.WriteAllTextAsync(Result(Guid.NewGuid().ToString("N"), "timeout"), JsonSerializer.Serialize(new { AttemptId = Guid.NewGuid(), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 180000, Outcome = "timeout" }));
+
+            var result = Assert.Single(await SelfInstallService.GetPendingUpdateResultsAsync());
+            Assert.Equal(("1.0.0", "1.1.0", 840, "marker_seen"), (result.PreviousVersion, result.TargetVersion, result.HealthWaitMs, result.Outcome));
+
+            await File.WriteAllTextAsync(Result(nonce, "rollback"), JsonSerializer.Serialize(new { AttemptId = Guid.ParseExact(nonce, "N"), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 840, Outcome = "timeout" }));
+            var error = await Assert.ThrowsAsync<InvalidOperationException>(SelfInstallService.GetPendingUpdateResultsAsync);
+            Assert.Equal("UPDATE_RESULT_INVALID", error.Message);
+        }
+        finally
+        {
+            pendingNonce.SetValue(null, null);
+            foreach (var file in Directory.GetFiles(AppConfiguration.StateDirectory, "update-result-*.json")) File.Delete(file);
+        }
+    }
+
+    [Fact]
+    public async Task TheBundledSuiteIsInstalledAndRecordedAsTheCurrentSuite()
+    {
+        using var runtime = FreshRuntime();
+        var stages = new List<string>();
+
+        var suite = await runtime.EnsureBundledSuiteAsync((stage, _) => { stages.Add(stage); return Task.CompletedTask; }, default);
+
+        Assert.Equal([CodeBuilder, Connect], suite.Components.Keys.Order());
+        Assert.Equal(["Pobieranie", "Weryfikowanie", "Instalowanie"], stages.Distinct());
+        // SelfInstallService reads the captured file back with default options.
+        var recorded = JsonSerializer.Deserialize<SuiteState>(await File.ReadAllTextAsync(Path.Combine(AppConfiguration.ComponentsDirectory, "current-suite.json")))!;
+        Assert.Equal(suite.Launcher, recorded.Launcher);
+        Assert.Equal(suite.Components[Connect], recorded.Components[Connect]);
+        Assert.Equal(suite.Launcher, (await new SuiteStore(AppConfiguration.ComponentsDirectory).ReadVersionAsync(suite.Launcher.Version))!.Launcher);
+        Assert.True(await new ComponentStore(AppConfiguration.ComponentsDirectory).IsValidAsync(suite.Components[CodeBuilder], default));
+    }
+
+    [Fact]
+    public async Task AComponentIsInstalledVerifiedAndBecomesCurrentOnlyWhenActivated()
+    {
+        using var runtime = FreshRuntime();
+
+        var path = await runtime.EnsureComponentAsync(CodeBuilder, "MinecraftCodeBuilderBridge.exe", new Progress<double>(), default, NoStage);
+
+        var entry = (await runtime.GetCatalogAsync()).Components[CodeBuilder];
+        Assert.True(await runtime.IsInstalledComponentValidAsync(CodeBuilder, new(entry.Version, entry.Sha256, path), default));
+        Assert.Null(await runtime.ReadCurrentAsync(CodeBuilder, default));
+        await runtime.ActivateComponentAsync(CodeBuilder, path, default);
+        Assert.Equal(new InstalledComponent(entry.Version, entry.Sha256, path), await runtime.ReadCurrentAsync(CodeBuilder, default));
+        Assert.True(await runtime.IsManagedComponentCurrentAsync(CodeBuilder, default));
+    }
+
+    [Fact]
+    public async Task ADownloadThatDoesNotMatchItsHashIsRefusedAndNothingIsInstalled()
+    {
+        using var runtime = FreshRuntime();
+        await runtime.GetCatalogAsync();
+        var served = Path.Combine(StandIn.DataDirectory, "components", Connect, "TalneVio-connect.exe");
+        var original = await File.ReadAllBytesAsync(served);
+        await File.WriteAllTextAsync(served, "Sample component file of the stand-in, altered after the catalog was read.");
+        try
+        {
+            var error = await Assert.ThrowsAsync<CatalogException>(() => runtime.EnsureComponentAsync(Connect, "TalneVio-connect.exe", new Progress<double>(), default, NoStage, exclusive: true));
+            Assert.Equal("COMPONENT_HASH_MISMATCH", error.Code);
+        }
+        finally { await File.WriteAllBytesAsync(served, original); }
+
+        Assert.Null(await runtime.ReadCurrentAsync(Connect, default));
+        Assert.False(Directory.Exists(Path.Combine(AppConfiguration.ComponentsDirectory, Connect)));
+        Assert.Empty(Directory.GetFiles(Path.Combine(AppConfiguration.ComponentsDirectory, "downloads")));
+    }
+
+    [Fact]
+    public async Task ARevokedVersionInTheCatalogBlocksTheComponentsAndTheLauncher()
+    {
+        using var runtime = FreshRuntime();
+        var catalogFile = Path.Combine(StandIn.DataDirectory, "components", "catalog.json");
+        var original = await File.ReadAllTextAsync(catalogFile);
+        async Task<CatalogException> RevokedAsync(string id, string version)
+        {
+            var catalog = JsonNode.Parse(original)!;
+            catalog["components"]![id]!["revokedVersions"] = new JsonArray(version);
+            await File.WriteAllTextAsync(catalogFile, catalog.ToJsonString());
+            return await Assert.ThrowsAsync<CatalogException>(() => runtime.GetCatalogAsync(refresh: true));
+        }
+        try
+        {
+            var offered = (string)JsonNode.Parse(original)!["components"]![CodeBuilder]!["version"]!;
+            Assert.Equal("COMPONENT_REVOKED", (await RevokedAsync(CodeBuilder, offered)).Code);
+            Assert.Equal("COMPONENT_REVOKED", (await Assert.ThrowsAsync<CatalogException>(() => runtime.EnsureComponentAsync(Connect, "TalneVio-connect.exe", new Progress<double>(), default, NoStage))).Code);
+            Assert.Equal("LAUNCHER_REVOKED", (await RevokedAsync("launcher", AppConfiguration.CurrentVersion.ToString(3))).Code);
+        }
+        finally { await File.WriteAllTextAsync(catalogFile, original); }
+        Assert.False(Directory.Exists(Path.Combine(AppConfiguration.ComponentsDirectory, Connect)));
+    }
+
+    [Fact]
+    public async Task RetentionKeepsWhatTheHealthyAndPreviousSuitesUseAndWhatRuns()
+    {
+        var root = Directory.CreateTempSubdirectory("teldaro-retention-").FullName;
+        string Place(params string[] parts)
+        {
+            var path = Path.Combine([root, .. parts]);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, string.Join('/', parts));
+            return path;
+        }
+        InstalledComponent Component(params string[] parts) => new(parts[^2], "", Place(parts));
+        SuiteState Suite(string launcher, string codeBuilder, string connect) => new(
+            Component("versions", launcher, "TeldaRo.exe"),
+            new Dictionary<string, InstalledComponent> { [CodeBuilder] = Component("components", CodeBuilder, codeBuilder, "MinecraftCodeBuilderBridge.exe"), [Connect] = Component("components", Connect, connect, "TalneVio-connect.exe") });
+        var ready = Suite("1.2.0", "1.4.2", "2.1.0");
+        var previous = Suite("1.1.0", "1.4.1", "2.1.0");
+        var running = Place("components", Connect, "2.0.0", "TalneVio-connect.exe");
+        Place("versions", "1.0.0", "TeldaRo.exe");
+        Place("components", CodeBuilder, "1.3.0", "MinecraftCodeBuilderBridge.exe");
+        Place("components", "minecraft-education", "1.21.3", "MinecraftEducation.exe");
+        Place("components", Connect, "lease.json");
+
+        await new SuiteRetention(Path.Combine(root, "state"), Path.Combine(root, "versions"), Path.Combine(root, "components"))
+            .RecordHealthyAsync(ready, previous, path => path == running);
+
+        string[] Left(params string[] parts) => Directory.GetFileSystemEntries(Path.Combine([root, .. parts])).Select(Path.GetFileName).Order().ToArray()!;
+        Assert.Equal(["1.1.0", "1.2.0"], Left("versions"));
+        Assert.Equal(["1.4.1", "1.4.2"], Left("components", CodeBuilder));
+        Assert.Equal(["2.0.0", "2.1.0", "lease.json"], Left("components", Connect));
+        Assert.Empty(Left("components", "minecraft-education"));
+        Directory.Delete(root, recursive: true);
+    }
+
+    [Fact]
+    public async Task TheUninstallShutdownRunsItsStagesInOrderAndCleansTheConnectionOnlyWhenAsked()
+    {
+        var stages = new List<string>();
+        Func<CancellationToken, Task> Stage(string name) => _ => { stages.Add(name); return Task.CompletedTask; };
+
+        await UninstallShutdownCoordinator.ExecuteAsync(Stage("stopping_mcb"), Stage("stopping_connect"), Stage("cleaning_connection"), Stage("stopping_launcher"), true, default);
+        Assert.Equal(["stopping_mcb", "stopping_connect", "cleaning_connection", "stopping_launcher"], stages);
+
+        stages.Clear();
+        await UninstallShutdownCoordinator.ExecuteAsync(Stage("stopping_mcb"), Stage("stopping_connect"), Stage("cleaning_connection"), Stage("stopping_launcher"), false, default);
+        Assert.Equal(["stopping_mcb", "stopping_connect", "stopping_launcher"], stages);
+
+        stages.Clear();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => UninstallShutdownCoordinator.ExecuteAsync(
+            Stage("stopping_mcb"), _ => throw new InvalidOperationException("UNINSTALL_PROCESS_OWNERSHIP_UNKNOWN"), Stage("cleaning_connection"), Stage("stopping_launcher"), true, default));
+        Assert.Equal("UNINSTALL_PROCESS_OWNERSHIP_UNKNOWN", error.Message);
+        Assert.Equal(["stopping_mcb"], stages);
+    }
+
+    [Fact]
+    public async Task TheConnectionCleanupGivesItsExitCodeOrIsTerminatedWhenItTakesTooLong()
+    {
+        var brief = TimeSpan.FromMilliseconds(100);
+        Assert.Equal(45, await UninstallShutdownCoordinator.WaitForCleanupExitOrTerminateAsync(_ => Task.FromResult(45), () => true, () => { }, brief, brief, default));
+
+        var terminated = false;
+        var waitCancelled = false;
+        async Task<int> Hang(CancellationToken token)
+        {
+            try { await Task.Delay(Timeout.Infinite, token); }
+            finally { waitCancelled = token.IsCancellationRequested; }
+            return 0;
+        }
+        var timeout = await Assert.ThrowsAsync<InvalidOperationException>(() => UninstallShutdownCoordinator.WaitForCleanupExitOrTerminateAsync(Hang, () => terminated, () => terminated = true, brief, brief, default));
+        Assert.Equal(("PARSEC_CLEANUP_TIMEOUT", true, true), (timeout.Message, terminated, waitCancelled));
+
+        var stuck = await Assert.ThrowsAsync<InvalidOperationException>(() => UninstallShutdownCoordinator.WaitForCleanupExitOrTerminateAsync(Hang, () => false, () => { }, brief, brief, default));
+        Assert.Equal("PARSEC_CLEANUP_TERMINATION_FAILED", stuck.Message);
+    }
+}
