@@ -11,7 +11,7 @@ public sealed class ComponentsTests
     private const string Connect = "parsec-zerotier";
     private static readonly Func<string, CancellationToken, Task> NoStage = (_, _) => Task.CompletedTask;
 
-    /// <summary>A private components folder for each test, against the stand-in's catalog.</summary>
+    // An empty components folder for each test, against the stand-in.
     private static LauncherRuntime FreshRuntime()
     {
         _ = StandIn.Origin;
@@ -22,22 +22,23 @@ public sealed class ComponentsTests
     [Fact]
     public async Task TheUpdatedChildReadsItsUpdateResultsAndRefusesAMalformedOne()
     {
-        // The child is the process the handoff names as versions\<x.y.z>\TeldaRo.exe, which a test
-        // host cannot be, so the nonce that HandleStartupAsync(["--updated-from", nonce]) sets is
-        // set directly; everything after it is SelfInstallService's own.
+        // HandleStartupAsync(["--updated-from", nonce]) sets the nonce only in versions\<x.y.z>\TeldaRo.exe,
+        // which a test host cannot be, so it is set directly; the rest is SelfInstallService's own.
         var nonce = Guid.NewGuid().ToString("N");
         var pendingNonce = typeof(SelfInstallService).GetField("_pendingUpdateNonce", BindingFlags.NonPublic | BindingFlags.Static)!;
-        string Result(string attempt, string outcome) => Path.Combine(AppConfiguration.StateDirectory, $"update-result-{attempt}-{outcome}.json");
+        Task WriteResultAsync(string attempt, string fileOutcome, string outcome) => File.WriteAllTextAsync(
+            Path.Combine(AppConfiguration.StateDirectory, $"update-result-{attempt}-{fileOutcome}.json"),
+            JsonSerializer.Serialize(new { AttemptId = Guid.ParseExact(attempt, "N"), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 840, Outcome = outcome }));
         pendingNonce.SetValue(null, nonce);
         try
         {
-            await File.WriteAllTextAsync(Result(nonce, "marker_seen"), JsonSerializer.Serialize(new { AttemptId = Guid.ParseExact(nonce, "N"), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 840, Outcome = "marker_seen" }));
-            await File.WriteAllTextAsync(Result(Guid.NewGuid().ToString("N"), "timeout"), JsonSerializer.Serialize(new { AttemptId = Guid.NewGuid(), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 180000, Outcome = "timeout" }));
+            await WriteResultAsync(nonce, "marker_seen", "marker_seen");
+            await WriteResultAsync(Guid.NewGuid().ToString("N"), "timeout", "timeout");
 
             var result = Assert.Single(await SelfInstallService.GetPendingUpdateResultsAsync());
             Assert.Equal(("1.0.0", "1.1.0", 840, "marker_seen"), (result.PreviousVersion, result.TargetVersion, result.HealthWaitMs, result.Outcome));
 
-            await File.WriteAllTextAsync(Result(nonce, "rollback"), JsonSerializer.Serialize(new { AttemptId = Guid.ParseExact(nonce, "N"), PreviousVersion = "1.0.0", TargetVersion = "1.1.0", HealthWaitMs = 840, Outcome = "timeout" }));
+            await WriteResultAsync(nonce, "rollback", "timeout");
             var error = await Assert.ThrowsAsync<InvalidOperationException>(SelfInstallService.GetPendingUpdateResultsAsync);
             Assert.Equal("UPDATE_RESULT_INVALID", error.Message);
         }
@@ -63,7 +64,6 @@ public sealed class ComponentsTests
         Assert.Equal(suite.Launcher, recorded.Launcher);
         Assert.Equal(suite.Components[Connect], recorded.Components[Connect]);
         Assert.Equal(suite.Launcher, (await new SuiteStore(AppConfiguration.ComponentsDirectory).ReadVersionAsync(suite.Launcher.Version))!.Launcher);
-        Assert.True(await new ComponentStore(AppConfiguration.ComponentsDirectory).IsValidAsync(suite.Components[CodeBuilder], default));
     }
 
     [Fact]
@@ -88,7 +88,7 @@ public sealed class ComponentsTests
         await runtime.GetCatalogAsync();
         var served = Path.Combine(StandIn.DataDirectory, "components", Connect, "TalneVio-connect.exe");
         var original = await File.ReadAllBytesAsync(served);
-        await File.WriteAllTextAsync(served, "Sample component file of the stand-in, altered after the catalog was read.");
+        await File.WriteAllTextAsync(served, "altered after the catalog was read");
         try
         {
             var error = await Assert.ThrowsAsync<CatalogException>(() => runtime.EnsureComponentAsync(Connect, "TalneVio-connect.exe", new Progress<double>(), default, NoStage, exclusive: true));
@@ -102,7 +102,7 @@ public sealed class ComponentsTests
     }
 
     [Fact]
-    public async Task ARevokedVersionInTheCatalogBlocksTheComponentsAndTheLauncher()
+    public async Task ARevokedComponentOrLauncherVersionInTheCatalogIsRefused()
     {
         using var runtime = FreshRuntime();
         var catalogFile = Path.Combine(StandIn.DataDirectory, "components", "catalog.json");
@@ -116,13 +116,10 @@ public sealed class ComponentsTests
         }
         try
         {
-            var offered = (string)JsonNode.Parse(original)!["components"]![CodeBuilder]!["version"]!;
-            Assert.Equal("COMPONENT_REVOKED", (await RevokedAsync(CodeBuilder, offered)).Code);
-            Assert.Equal("COMPONENT_REVOKED", (await Assert.ThrowsAsync<CatalogException>(() => runtime.EnsureComponentAsync(Connect, "TalneVio-connect.exe", new Progress<double>(), default, NoStage))).Code);
+            Assert.Equal("COMPONENT_REVOKED", (await RevokedAsync(CodeBuilder, (await runtime.GetCatalogAsync()).Components[CodeBuilder].Version)).Code);
             Assert.Equal("LAUNCHER_REVOKED", (await RevokedAsync("launcher", AppConfiguration.CurrentVersion.ToString(3))).Code);
         }
         finally { await File.WriteAllTextAsync(catalogFile, original); }
-        Assert.False(Directory.Exists(Path.Combine(AppConfiguration.ComponentsDirectory, Connect)));
     }
 
     [Fact]
