@@ -16,6 +16,7 @@ public static class SchoolServicesApp
         app.MapVendorRoutes(data);
         app.MapAuthRoutes(data);
         app.MapLessonRoutes(data);
+        app.MapCatalogRoutes(data);
         return app;
     }
 }
