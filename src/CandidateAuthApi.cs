@@ -97,7 +97,7 @@ internal sealed class CandidateAuthApi : IDisposable
             {
                 using var _ = await SendAsync(HttpMethod.Post, "candidate/auth/logout", null, session.Token, cancellationToken);
             }
-            catch (CandidateAuthException error) when (error.Code == "SESSION_EXPIRED")
+            catch (CandidateAuthException error) when (error.Code is "SESSION_EXPIRED" or "SCHOOL_SESSION_ENDED")
             {
             }
         }
@@ -166,7 +166,17 @@ internal sealed class CandidateAuthApi : IDisposable
     private async Task<T?> CallAsync<T>(HttpMethod method, string path, object? body, CancellationToken cancellationToken)
     {
         var token = _session?.Token ?? throw new CandidateAuthException("SESSION_EXPIRED");
-        using var response = await SendAsync(method, path, body, token, cancellationToken);
+        HttpResponseMessage response;
+        try
+        {
+            response = await SendAsync(method, path, body, token, cancellationToken);
+        }
+        catch (CandidateAuthException error) when (error.Code == "SCHOOL_SESSION_ENDED")
+        {
+            // For the launches the school session's end is an expired session: the same notice.
+            throw new CandidateAuthException("SESSION_EXPIRED");
+        }
+        using var _ = response;
         return response.StatusCode == HttpStatusCode.NoContent ? default : await response.Content.ReadFromJsonAsync<T>(Json, cancellationToken);
     }
 
@@ -207,7 +217,14 @@ internal sealed class CandidateAuthApi : IDisposable
         var saved = new CandidateSavedSession(result.Token, result.Role, result.GivenName, loggedInAtUtc);
         if (saved != _session)
         {
+            var generation = SessionGeneration;
             await AtomicFile.WriteTextAsync(SessionPath, JsonSerializer.Serialize(saved, Json));
+            // A school close that ran during the write has the last word: the file goes again.
+            if (generation != SessionGeneration)
+            {
+                File.Delete(SessionPath);
+                throw new OperationCanceledException();
+            }
             _session = saved;
             SessionGeneration++;
         }

@@ -274,7 +274,7 @@ internal static class SelfInstallService
 
     private static Task ActivateAsync(string version, string target)
     {
-        UninstallService.Register(target);
+        UninstallService.Register(target, version);
         TryCreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), target);
         TryCreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), target);
         return Task.CompletedTask;

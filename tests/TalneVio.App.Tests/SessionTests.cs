@@ -93,7 +93,7 @@ public sealed class SessionTests
         Assert.Equal(new(ScratchLaunchAction.OpenPublic, null, null), ScratchLaunchPolicy.Decide(false, false, null, null, false));
         Assert.Equal(new(ScratchLaunchAction.OpenPublic, null, null), ScratchLaunchPolicy.Decide(true, true, "parent", 101, true));
         Assert.Equal(new(ScratchLaunchAction.NeedsAuthLogin, null, null), ScratchLaunchPolicy.Decide(true, false, "student", 101, true));
-        Assert.Equal(new(ScratchLaunchAction.OpenPublic, null, null), ScratchLaunchPolicy.Decide(true, true, "student", null, false));
+        Assert.Equal(new(ScratchLaunchAction.OpenAuthenticated, ScratchLaunchMode.Session, null), ScratchLaunchPolicy.Decide(true, true, "student", null, true));
         Assert.Equal(new(ScratchLaunchAction.OpenAuthenticated, ScratchLaunchMode.Session, null), ScratchLaunchPolicy.Decide(true, true, "trainer", 101, false));
         Assert.Equal(new(ScratchLaunchAction.OpenAuthenticated, ScratchLaunchMode.LessonStarter, 101), ScratchLaunchPolicy.Decide(true, true, "student", 101, true));
     }

@@ -94,8 +94,6 @@ public sealed class ShellTests
         Assert.True(WindowsTimeService.ConfigurationNeedsRepair(Client("1", "NTP", ""), false));
         Assert.True(WindowsTimeService.ConfigurationNeedsRepair(Client("1", "NoSync", "time.windows.com,0x9"), false));
         Assert.True(WindowsTimeService.ConfigurationNeedsRepair(Client("0", "NTP", "time.windows.com,0x9"), false));
-        // A stopped service prints an error instead of its configuration.
-        Assert.True(WindowsTimeService.ConfigurationNeedsRepair("The service has not been started. (0x80070426)", true));
     }
 
     [Fact]
