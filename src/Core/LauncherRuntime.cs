@@ -42,40 +42,37 @@ internal sealed partial class LauncherRuntime : IDisposable
     /// </summary>
     public async Task<LauncherCatalog> GetCatalogAsync(bool refresh = false, CancellationToken cancellationToken = default)
     {
-        if (refresh || _catalog is null)
-        {
-            _catalog = await FetchCatalogAsync(cancellationToken);
-            _catalogFetchedAt = DateTimeOffset.UtcNow;
-        }
+        var catalog = await LoadCatalogAsync(refresh, cancellationToken);
         var current = await Suites.ReadAsync();
-        foreach (var (id, entry) in _catalog.Components)
-        {
-            var installed = id == "launcher" ? AppConfiguration.CurrentVersion.ToString(3) : current?.Components.GetValueOrDefault(id)?.Version;
-            if (!entry.RevokedVersions.Contains(entry.Version) && (installed is null || !entry.RevokedVersions.Contains(installed))) continue;
-            throw id == "launcher"
-                ? new CatalogException("LAUNCHER_REVOKED", "Ta wersja TeldaRo została wycofana przez szkołę.")
-                : new CatalogException("COMPONENT_REVOKED", $"Szkoła wycofała wersję {DisplayName(id)}.");
-        }
-        return _catalog;
+        foreach (var (id, entry) in catalog.Components) RefuseRevoked(id, entry, current?.Components.GetValueOrDefault(id)?.Version);
+        return catalog;
     }
 
     public async Task<InstalledComponent?> ReadCurrentAsync(string componentId, CancellationToken cancellationToken)
         => (await Suites.ReadAsync())?.Components.GetValueOrDefault(componentId);
 
     /// <summary>
-    /// Installs the catalog's versions of the bundled components where they are missing or
-    /// damaged and records them, with the running launcher, as the current suite.
+    /// Installs the catalog's versions of the bundled components where they are missing, damaged
+    /// or revoked and records them, with the running launcher, as the current suite. A sound
+    /// component is kept: its version updates are the startup updates' (with the bridge's
+    /// handshake), and a revoked one is replaced here rather than blocking its own replacement.
     /// </summary>
     public async Task<SuiteState> EnsureBundledSuiteAsync(Func<string, CancellationToken, Task> stage, CancellationToken cancellationToken)
     {
-        var catalog = await GetCatalogAsync(cancellationToken: cancellationToken);
+        var catalog = await LoadCatalogAsync(false, cancellationToken);
         var current = await Suites.ReadAsync();
         var components = new Dictionary<string, InstalledComponent>();
         foreach (var id in BundledComponents)
         {
             var entry = Entry(catalog, id);
-            // A running component (or the connection during a VM lease) keeps its version until
-            // the retry button has stopped it.
+            if (await KeptAsync(id, current, entry, cancellationToken) is { } kept)
+            {
+                components[id] = kept;
+                continue;
+            }
+            RefuseRevoked(id, entry);
+            // A running component that needs replacing (or the connection during a VM lease)
+            // keeps its version until the retry button has stopped it.
             if (current?.Components.GetValueOrDefault(id) is { } installed && installed.Version != entry.Version && IsInUse(id)) throw Deferred(id);
             components[id] = await InstallAsync(id, entry, Store.PathOf(id, entry.Version, entry.FileName), null, stage, replace: false, mayReplaceInUse: false, cancellationToken);
         }
@@ -87,16 +84,22 @@ internal sealed partial class LauncherRuntime : IDisposable
     }
 
     /// <summary>
-    /// Stops what keeps the suite from being prepared. An active VM session is never cut off, and
-    /// a bridge is stopped only through the control token of the launcher that started it.
+    /// Stops what keeps the suite from being prepared: a running component that preparation must
+    /// replace, not one it keeps. An active VM session is never cut off, and a bridge is stopped
+    /// only through the control token of the launcher that started it.
     /// </summary>
     public async Task StopSuiteBlockersAsync(string? codeBuilderControlToken, CancellationToken cancellationToken)
     {
-        if (IsManagedParsecLeaseActive())
-            throw new CatalogException("SUITE_ACTIVE_CONNECTION", "Trwa połączenie z maszyną wirtualną.");
-        foreach (var process in FindManagedProcesses(ConnectImage, ComponentDirectory(ConnectId)))
-            using (process) await StopProcessAsync(process, cancellationToken);
-        if (!IsManagedRunning(CodeBuilderImage, ComponentDirectory(CodeBuilderId))) return;
+        var catalog = await LoadCatalogAsync(false, cancellationToken);
+        var current = await Suites.ReadAsync();
+        if (await KeptAsync(ConnectId, current, Entry(catalog, ConnectId), cancellationToken) is null)
+        {
+            if (IsManagedParsecLeaseActive())
+                throw new CatalogException("SUITE_ACTIVE_CONNECTION", "Trwa połączenie z maszyną wirtualną.");
+            foreach (var process in FindManagedProcesses(ConnectImage, ComponentDirectory(ConnectId)))
+                using (process) await StopProcessAsync(process, cancellationToken);
+        }
+        if (await KeptAsync(CodeBuilderId, current, Entry(catalog, CodeBuilderId), cancellationToken) is not null || !IsManagedRunning(CodeBuilderImage, ComponentDirectory(CodeBuilderId))) return;
         if (codeBuilderControlToken is null || !await RequestCodeBuilderShutdownAsync(codeBuilderControlToken, rebootAdvisory: false, cancellationToken))
             throw new CatalogException("SUITE_BLOCKER_OWNER_UNKNOWN", "Minecraft Code Builder uruchomiono poza tym oknem TeldaRo, więc trzeba go zamknąć ręcznie.");
         await WaitForCodeBuilderExitAsync(cancellationToken);
@@ -110,10 +113,13 @@ internal sealed partial class LauncherRuntime : IDisposable
     /// </summary>
     public async Task<string> EnsureComponentAsync(string componentId, string executableName, IProgress<double> progress, CancellationToken cancellationToken, Func<string, CancellationToken, Task> stage, bool repair = false, bool exclusive = false)
     {
-        var catalog = await GetCatalogAsync(cancellationToken: cancellationToken);
+        // A revoked installed version does not block the install that replaces it.
+        var catalog = await LoadCatalogAsync(false, cancellationToken);
+        RefuseRevoked("launcher", Entry(catalog, "launcher"));
         if (CompareWithRunning(catalog.MinimumLauncherVersion) > 0)
             throw new CatalogException("LAUNCHER_UPDATE_REQUIRED", "Ta wersja TeldaRo jest zbyt stara, aby zainstalować komponent. Zaktualizuj TeldaRo.");
         var entry = Entry(catalog, componentId);
+        RefuseRevoked(componentId, entry);
         if (!entry.FileName.Equals(executableName, StringComparison.OrdinalIgnoreCase)) throw InvalidCatalog();
         var installed = await InstallAsync(componentId, entry, Store.PathOf(componentId, entry.Version, entry.FileName), progress, stage, repair, exclusive, cancellationToken);
         // Code Builder's bridge becomes current only after its handshake (ActivateComponentAsync);
@@ -219,6 +225,32 @@ internal sealed partial class LauncherRuntime : IDisposable
         _http.Dispose();
         _stateLock.Dispose();
     }
+
+    /// <summary>The cached catalog unless a refresh is asked for, with no check against what is installed.</summary>
+    private async Task<LauncherCatalog> LoadCatalogAsync(bool refresh, CancellationToken cancellationToken)
+    {
+        if (refresh || _catalog is null)
+        {
+            _catalog = await FetchCatalogAsync(cancellationToken);
+            _catalogFetchedAt = DateTimeOffset.UtcNow;
+        }
+        return _catalog;
+    }
+
+    /// <summary>Refuses a revoked offered version, or installed one; the launcher's installed version is the running one.</summary>
+    private static void RefuseRevoked(string id, CatalogComponent entry, string? installed = null)
+    {
+        if (id == "launcher") installed = AppConfiguration.CurrentVersion.ToString(3);
+        if (!entry.RevokedVersions.Contains(entry.Version) && (installed is null || !entry.RevokedVersions.Contains(installed))) return;
+        throw id == "launcher"
+            ? new CatalogException("LAUNCHER_REVOKED", "Ta wersja TeldaRo została wycofana przez szkołę.")
+            : new CatalogException("COMPONENT_REVOKED", $"Szkoła wycofała wersję {DisplayName(id)}.");
+    }
+
+    /// <summary>The recorded component when it still verifies and is not revoked: preparation keeps it, so it blocks nothing.</summary>
+    private async Task<InstalledComponent?> KeptAsync(string id, SuiteState? current, CatalogComponent entry, CancellationToken cancellationToken)
+        => current?.Components.GetValueOrDefault(id) is { } installed && !entry.RevokedVersions.Contains(installed.Version)
+            && await IsInstalledComponentValidAsync(id, installed, cancellationToken) ? installed : null;
 
     private async Task<LauncherCatalog> FetchCatalogAsync(CancellationToken cancellationToken)
     {

@@ -102,22 +102,39 @@ public sealed class ComponentsTests
     }
 
     [Fact]
-    public async Task ARevokedComponentOrLauncherVersionInTheCatalogIsRefused()
+    public async Task PreparationKeepsASoundComponentReplacesARevokedOrDamagedOneAndRefusesARevokedOffer()
     {
         using var runtime = FreshRuntime();
         var catalogFile = Path.Combine(StandIn.DataDirectory, "components", "catalog.json");
         var original = await File.ReadAllTextAsync(catalogFile);
-        async Task<CatalogException> RevokedAsync(string id, string version)
+        async Task OfferAsync(string id, string version, string revoked)
         {
-            var catalog = JsonNode.Parse(original)!;
-            catalog["components"]![id]!["revokedVersions"] = new JsonArray(version);
+            var catalog = JsonNode.Parse(await File.ReadAllTextAsync(catalogFile))!;
+            catalog["components"]![id]!["version"] = version;
+            catalog["components"]![id]!["revokedVersions"] = new JsonArray(revoked);
             await File.WriteAllTextAsync(catalogFile, catalog.ToJsonString());
-            return await Assert.ThrowsAsync<CatalogException>(() => runtime.GetCatalogAsync(refresh: true));
         }
+        async Task<string> RefusedAsync(Func<Task> action) => (await Assert.ThrowsAsync<CatalogException>(action)).Code;
         try
         {
-            Assert.Equal("COMPONENT_REVOKED", (await RevokedAsync(CodeBuilder, (await runtime.GetCatalogAsync()).Components[CodeBuilder].Version)).Code);
-            Assert.Equal("LAUNCHER_REVOKED", (await RevokedAsync("launcher", AppConfiguration.CurrentVersion.ToString(3))).Code);
+            var installed = await runtime.EnsureBundledSuiteAsync(NoStage, default);
+            await OfferAsync(CodeBuilder, "1.5.0", "1.3.0");
+            await OfferAsync(Connect, "2.2.0", installed.Components[Connect].Version);
+            Assert.Equal("COMPONENT_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
+
+            // The newer bridge is left to the startup update and its handshake; the revoked client is replaced.
+            var prepared = await runtime.EnsureBundledSuiteAsync(NoStage, default);
+            Assert.Equal((installed.Components[CodeBuilder], "2.2.0"), (prepared.Components[CodeBuilder], prepared.Components[Connect].Version));
+            await runtime.GetCatalogAsync(refresh: true);
+            await File.WriteAllTextAsync(prepared.Components[CodeBuilder].ExecutablePath, "damaged");
+            Assert.Equal("1.5.0", (await runtime.EnsureBundledSuiteAsync(NoStage, default)).Components[CodeBuilder].Version);
+
+            await OfferAsync(Connect, "2.2.0", "2.2.0");
+            Assert.Equal("COMPONENT_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
+            Assert.Equal("COMPONENT_REVOKED", await RefusedAsync(() => runtime.EnsureBundledSuiteAsync(NoStage, default)));
+            await File.WriteAllTextAsync(catalogFile, original);
+            await OfferAsync("launcher", AppConfiguration.CurrentVersion.ToString(3), AppConfiguration.CurrentVersion.ToString(3));
+            Assert.Equal("LAUNCHER_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
         }
         finally { await File.WriteAllTextAsync(catalogFile, original); }
     }
