@@ -35,5 +35,5 @@ internal sealed partial class AppInventorCredentialsWindow : Window
         Close();
     }
 
-    private void Close_Click(object sender, RoutedEventArgs e) => Close();
+    private void Close_Click(object sender, RoutedEventArgs e) => CloseWithoutOwnerActivation();
 }
