@@ -81,7 +81,8 @@ public sealed class CodeBuilderTests
     private static async Task<JsonElement> AnswerOnceAsync(Func<JsonElement, object> answer)
     {
         await using var pipe = new NamedPipeServerStream(LauncherRuntime.CodeBuilderPipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        await pipe.WaitForConnectionAsync();
+        // Bounded, so a client that never connects fails the test instead of hanging the run.
+        await pipe.WaitForConnectionAsync(new CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
         using var reader = new StreamReader(pipe, leaveOpen: true);
         var request = JsonDocument.Parse((await reader.ReadLineAsync())!).RootElement.Clone();
         await using var writer = new StreamWriter(pipe, leaveOpen: true);

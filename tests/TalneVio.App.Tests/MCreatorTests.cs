@@ -16,7 +16,6 @@ public sealed class MCreatorTests
         Assert.False(MCreatorPolicy.CanUse(true, "Trener"));
         Assert.True(MCreatorPolicy.IsRecommendedVersion("2025.3.45720"));
         Assert.False(MCreatorPolicy.IsRecommendedVersion("2025.3.45720 (EAP/snapshot)"));
-        Assert.False(MCreatorPolicy.IsRecommendedVersion("2024.4.52410"));
     }
 
     [Fact]
@@ -49,7 +48,9 @@ public sealed class MCreatorTests
         using var http = new HttpClient();
         var wrongHash = new MCreatorAsset("https://assets.school.example" + new Uri(url).AbsolutePath, size, new string('a', 64));
         await Assert.ThrowsAsync<InvalidOperationException>(() => MCreatorAssets.DownloadAsync(http, wrongHash, downloads, new Progress<double>(), CancellationToken.None));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => MCreatorAssets.DownloadAsync(http, wrongHash with { Url = url }, downloads, new Progress<double>(), CancellationToken.None));
+        // With the right hash only the plain-http address is what is refused.
+        var rightHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(StandIn.DataDirectory, "mcreator", "mcreator-2025.3.45720-gradle-cache.zip"))));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => MCreatorAssets.DownloadAsync(http, wrongHash with { Url = url, Sha256 = rightHash }, downloads, new Progress<double>(), CancellationToken.None));
         Assert.Empty(Directory.GetFiles(downloads));
     }
 

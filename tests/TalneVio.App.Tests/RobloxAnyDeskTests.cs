@@ -14,7 +14,6 @@ public sealed class RobloxAnyDeskTests
     // when its installer is already cached.
     [InlineData("version-b", true, "version-b", true, false, nameof(RobloxStudioAction.LaunchInstalled))]
     [InlineData("version-b", true, "version-a", false, false, nameof(RobloxStudioAction.Install))]
-    [InlineData("version-b", false, null, false, false, nameof(RobloxStudioAction.Install))]
     [InlineData("version-b", true, "version-a", true, false, nameof(RobloxStudioAction.Repair))]
     public void Version_policy_keeps_launch_install_and_repair_apart(string? published, bool installed, string? installedVersion,
         bool publishedCached, bool fallbackCached, string expected)

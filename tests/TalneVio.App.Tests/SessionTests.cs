@@ -33,6 +33,18 @@ public sealed class SessionTests
     }
 
     [Fact]
+    public async Task ThePupilsPasswordsComeFromTheServiceAndNoneIsNull()
+    {
+        using var ola = await SignInAsync("abc-def");
+        Assert.Equal("zielony-kot-42", (await ola.GetAppInventorCredentialsAsync(CancellationToken.None))!.Password);
+        Assert.Equal("Mc-7Tq2Lw", (await ola.GetMinecraftEducationCredentialsAsync(CancellationToken.None))!.Password);
+
+        using var other = await SignInAsync("ghi-jkl");
+        Assert.Null(await other.GetAppInventorCredentialsAsync(CancellationToken.None));
+        Assert.Null(await other.GetMinecraftEducationCredentialsAsync(CancellationToken.None));
+    }
+
+    [Fact]
     public async Task WrongCodeIsInvalidCode()
     {
         var error = await Assert.ThrowsAsync<CandidateAuthException>(() => SignInAsync("zzz-zzz"));
