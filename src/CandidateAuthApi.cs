@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using TalneVio.App.Core;
@@ -197,12 +196,8 @@ internal sealed class CandidateAuthApi : IDisposable
             {
                 await response.Content.CopyToAsync(output, cancellationToken);
             }
-            await using (var input = File.OpenRead(temporary))
-            {
-                var sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken));
-                if (input.Length != starter.Size || !sha256.Equals(starter.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new CandidateAuthException("STARTER_HASH_MISMATCH");
-            }
+            if (!await FileDigest.MatchesAsync(temporary, starter.Size, starter.Sha256, cancellationToken))
+                throw new CandidateAuthException("STARTER_HASH_MISMATCH");
             File.Move(temporary, target, overwrite: true);
             return target;
         }

@@ -134,7 +134,7 @@ internal sealed partial class LauncherRuntime : IDisposable
         var version = Path.GetFileName(versionDirectory);
         if (!ComponentStore.IsStrictVersion(version) || !PathsEqual(Path.GetDirectoryName(versionDirectory), ComponentDirectory(componentId)))
             throw new InvalidOperationException("COMPONENT_PATH_INVALID");
-        await MarkCurrentAsync(componentId, new(version, await ComponentStore.HashFileAsync(executablePath, cancellationToken), executablePath), cancellationToken);
+        await MarkCurrentAsync(componentId, new(version, await FileDigest.HashAsync(executablePath, cancellationToken), executablePath), cancellationToken);
     }
 
     public async Task<bool> IsManagedComponentCurrentAsync(string componentId, CancellationToken cancellationToken)
@@ -344,7 +344,7 @@ internal sealed partial class LauncherRuntime : IDisposable
     private static async Task<InstalledComponent> RunningLauncherAsync(CancellationToken cancellationToken)
     {
         var path = Environment.ProcessPath ?? throw new InvalidOperationException("PROCESS_PATH_UNAVAILABLE");
-        return new(AppConfiguration.CurrentVersion.ToString(3), await ComponentStore.HashFileAsync(path, cancellationToken), path);
+        return new(AppConfiguration.CurrentVersion.ToString(3), await FileDigest.HashAsync(path, cancellationToken), path);
     }
 
     /// <summary>A catalog version against the running launcher's: positive when the catalog's is newer.</summary>
