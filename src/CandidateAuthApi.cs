@@ -191,12 +191,13 @@ internal sealed class CandidateAuthApi : IDisposable
         var temporary = target + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {
+            bool copied;
             using (var response = await SendAsync(HttpMethod.Get, path + "/file", null, _session?.Token, cancellationToken))
-            await using (var output = File.Create(temporary))
+            await using (var content = await response.Content.ReadAsStreamAsync(cancellationToken))
             {
-                await response.Content.CopyToAsync(output, cancellationToken);
+                copied = (await FileDigest.CopyAsync(content, temporary, starter.Size, starter.Sha256, null, cancellationToken)).Matches;
             }
-            if (!await FileDigest.MatchesAsync(temporary, starter.Size, starter.Sha256, cancellationToken))
+            if (!copied)
                 throw new CandidateAuthException("STARTER_HASH_MISMATCH");
             File.Move(temporary, target, overwrite: true);
             return target;

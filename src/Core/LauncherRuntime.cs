@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -301,22 +300,13 @@ internal sealed partial class LauncherRuntime : IDisposable
         {
             using var response = await _http.GetAsync(AppConfiguration.Remote(entry.Url), HttpCompletionOption.ResponseHeadersRead, cancellationToken);
             response.EnsureSuccessStatusCode();
-            using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-            long total = 0;
+            (long Size, bool Matches) copied;
             await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
-            await using (var file = File.Create(temporary))
             {
-                var buffer = new byte[81920];
-                int read;
-                while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0 && (total += read) <= entry.Size)
-                {
-                    hash.AppendData(buffer, 0, read);
-                    await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
-                    progress?.Report(entry.Size == 0 ? 1 : (double)total / entry.Size);
-                }
+                copied = await FileDigest.CopyAsync(source, temporary, entry.Size, entry.Sha256, progress, cancellationToken);
             }
             await stage("Weryfikowanie", cancellationToken);
-            if (total != entry.Size || !Convert.ToHexStringLower(hash.GetHashAndReset()).Equals(entry.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!copied.Matches)
                 throw new CatalogException("COMPONENT_HASH_MISMATCH", "Pobrany plik jest uszkodzony lub niezgodny z katalogiem. Spróbuj ponownie.");
             return temporary;
         }
