@@ -406,14 +406,14 @@ internal static class SelfInstallService
 
     private static string ParseSafeVersion(string value)
     {
-        if (value.Split('.').Length != 3 || !Version.TryParse(value, out var version) || !version.ToString(3).Equals(value, StringComparison.Ordinal)) throw new InvalidOperationException("UPDATE_VERSION_INVALID");
-        return version.ToString(3);
+        if (!ComponentStore.IsStrictVersion(value)) throw new InvalidOperationException("UPDATE_VERSION_INVALID");
+        return value;
     }
 
     /// <summary>
     /// Paths compare case-insensitively after full normalization; a null left side never matches.
     /// </summary>
-    private static bool PathsEqual(string? left, string right) => left is not null && Path.GetFullPath(left).Equals(Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
+    internal static bool PathsEqual(string? left, string right) => left is not null && Path.GetFullPath(left).Equals(Path.GetFullPath(right), StringComparison.OrdinalIgnoreCase);
 
     internal sealed record PendingUpdateResult(string FilePath, Guid AttemptId, string PreviousVersion, string TargetVersion, int HealthWaitMs, string Outcome);
     private sealed record UpdateResultData(Guid AttemptId, string PreviousVersion, string TargetVersion, int HealthWaitMs, string Outcome);

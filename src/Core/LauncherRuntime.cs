@@ -131,7 +131,7 @@ internal sealed partial class LauncherRuntime : IDisposable
     {
         var versionDirectory = Path.GetDirectoryName(Path.GetFullPath(executablePath))!;
         var version = Path.GetFileName(versionDirectory);
-        if (!ComponentStore.IsStrictVersion(version) || !PathsEqual(Path.GetDirectoryName(versionDirectory), ComponentDirectory(componentId)))
+        if (!ComponentStore.IsStrictVersion(version) || !SelfInstallService.PathsEqual(Path.GetDirectoryName(versionDirectory), ComponentDirectory(componentId)))
             throw new InvalidOperationException("COMPONENT_PATH_INVALID");
         await MarkCurrentAsync(componentId, new(version, await FileDigest.HashAsync(executablePath, cancellationToken), executablePath), cancellationToken);
     }
@@ -392,30 +392,12 @@ internal sealed partial class LauncherRuntime : IDisposable
     /// <summary>Closes the window first so the component can end cleanly, then ends the process tree.</summary>
     private static async Task StopProcessAsync(Process process, CancellationToken cancellationToken)
     {
-        try { process.CloseMainWindow(); }
-        catch (InvalidOperationException) { return; }
-        if (await WaitForExitAsync(process, ProcessStopTimeout, cancellationToken)) return;
-        try { process.Kill(entireProcessTree: true); }
-        catch (Exception error) when (error is Win32Exception or InvalidOperationException) { }
-        if (!await WaitForExitAsync(process, ProcessStopTimeout, cancellationToken))
+        if (!await UninstallService.TryStopProcessAsync(process, ProcessStopTimeout, ProcessStopTimeout, cancellationToken))
             throw new CatalogException("SUITE_BLOCKER_STOP_FAILED", "Nie udało się zamknąć połączenia z maszyną wirtualną.");
-    }
-
-    private static async Task<bool> WaitForExitAsync(Process process, TimeSpan timeout, CancellationToken cancellationToken)
-    {
-        try
-        {
-            await process.WaitForExitAsync(cancellationToken).WaitAsync(timeout, cancellationToken);
-            return true;
-        }
-        catch (TimeoutException) { return process.HasExited; }
     }
 
     private static bool IsUnder(string path, string directory)
         => Path.GetFullPath(path).StartsWith(Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
-
-    private static bool PathsEqual(string? left, string right)
-        => left is not null && Path.GetFullPath(left).TrimEnd(Path.DirectorySeparatorChar).Equals(Path.GetFullPath(right).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
 
     private sealed record ConnectLease(DateTimeOffset ExpiresAt);
 }
