@@ -62,7 +62,7 @@ internal sealed class MinecraftOptionsBatchOptimizer(MinecraftOptionsTemplate te
                 if (count == 0)
                     continue;
                 written.Add((path, original));
-                await ReplaceAsync(path, new UTF8Encoding(false).GetBytes(text));
+                await AtomicFile.WriteTextAsync(path, text);
                 changed += count;
             }
         }
@@ -71,7 +71,7 @@ internal sealed class MinecraftOptionsBatchOptimizer(MinecraftOptionsTemplate te
             try
             {
                 foreach (var (path, original) in written)
-                    await ReplaceAsync(path, original);
+                    await AtomicFile.WriteBytesAsync(path, original);
             }
             catch (Exception rollback) when (rollback is IOException or UnauthorizedAccessException)
             {
@@ -123,20 +123,5 @@ internal sealed class MinecraftOptionsBatchOptimizer(MinecraftOptionsTemplate te
         }
 
         return (string.Join(newline, lines) + (endsWithNewline ? newline : ""), changed);
-    }
-
-    private static async Task ReplaceAsync(string path, byte[] contents)
-    {
-        var temporary = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(path))!, "." + Path.GetFileName(path) + "." + Guid.NewGuid().ToString("N") + ".tmp");
-        try
-        {
-            await File.WriteAllBytesAsync(temporary, contents);
-            File.Move(temporary, path, overwrite: true);
-        }
-        finally
-        {
-            if (File.Exists(temporary))
-                File.Delete(temporary);
-        }
     }
 }

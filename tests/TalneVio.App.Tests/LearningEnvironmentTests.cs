@@ -7,8 +7,7 @@ public sealed class LearningEnvironmentTests
     [Fact]
     public async Task ShippedManifestInstallsFromTheAssetHostUntilReady()
     {
-        // A Windows profile always has these folders; on Linux .NET reports a missing one as "".
-        Directory.CreateDirectory(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!);
+        // A Windows profile always has this folder; on Linux .NET reports a missing one as "".
         Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Documents"));
         _ = StandIn.Origin;
         using var environment = new LearningEnvironmentService();

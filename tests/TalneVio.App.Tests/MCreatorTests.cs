@@ -43,13 +43,14 @@ public sealed class MCreatorTests
     public async Task DownloadRefusesAWrongHashAndPlainHttp()
     {
         var url = new Uri(StandIn.Origin, "mcreator/mcreator-2025.3.45720-gradle-cache.zip").AbsoluteUri;
-        var size = new FileInfo(Path.Combine(StandIn.DataDirectory, "mcreator", "mcreator-2025.3.45720-gradle-cache.zip")).Length;
+        var served = Path.Combine(StandIn.DataDirectory, "mcreator", "mcreator-2025.3.45720-gradle-cache.zip");
+        var size = new FileInfo(served).Length;
         var downloads = Directory.CreateTempSubdirectory("mcreator-").FullName;
         using var http = new HttpClient();
         var wrongHash = new MCreatorAsset("https://assets.school.example" + new Uri(url).AbsolutePath, size, new string('a', 64));
         await Assert.ThrowsAsync<InvalidOperationException>(() => MCreatorAssets.DownloadAsync(http, wrongHash, downloads, new Progress<double>(), CancellationToken.None));
         // With the right hash only the plain-http address is what is refused.
-        var rightHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(StandIn.DataDirectory, "mcreator", "mcreator-2025.3.45720-gradle-cache.zip"))));
+        var rightHash = await FileDigest.HashAsync(served, CancellationToken.None);
         await Assert.ThrowsAsync<InvalidOperationException>(() => MCreatorAssets.DownloadAsync(http, wrongHash with { Url = url, Sha256 = rightHash }, downloads, new Progress<double>(), CancellationToken.None));
         Assert.Empty(Directory.GetFiles(downloads));
     }

@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Builder;
 using SchoolServices;
+using TalneVio.App.Core;
 
 namespace TalneVio.App.Tests;
 
@@ -27,19 +28,9 @@ internal static class StandIn
     private static (WebApplication, string) Start()
     {
         var data = Directory.CreateTempSubdirectory("teldaro-school-data-").FullName;
-        CopyTree(Path.Combine(AppContext.BaseDirectory, "school-data"), data);
+        ManagedTreeRepair.CopyMissingFiles(Path.Combine(AppContext.BaseDirectory, "school-data"), data);
         var app = StartSeparate(data);
         Environment.SetEnvironmentVariable("TALNEVIO_SERVICE_ORIGIN", app.Urls.First());
         return (app, data);
-    }
-
-    private static void CopyTree(string source, string destination)
-    {
-        foreach (var file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(destination, Path.GetRelativePath(source, file));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
     }
 }
