@@ -138,9 +138,9 @@ internal sealed partial class LauncherRuntime : IDisposable
 
     public async Task<bool> IsManagedComponentCurrentAsync(string componentId, CancellationToken cancellationToken)
     {
-        var current = await ReadCurrentAsync(componentId, cancellationToken);
+        if (await ReadCurrentAsync(componentId, cancellationToken) is not { } current) return false;
         var catalog = await GetCatalogAsync(cancellationToken: cancellationToken);
-        return current is not null && catalog.Components.TryGetValue(componentId, out var entry) && current.Version == entry.Version;
+        return catalog.Components.TryGetValue(componentId, out var entry) && current.Version == entry.Version;
     }
 
     public async Task<bool> IsInstalledComponentValidAsync(string componentId, InstalledComponent current, CancellationToken cancellationToken)
