@@ -36,7 +36,11 @@ public sealed class SessionStore(StandInData data)
     public sealed record LoginRequest(string? Code, bool SchoolComputer);
 
     public sealed record Person(string Code, string Role, string GivenName, long[] GroupIds, long? NextLessonId, long? FollowingLessonId,
-        string? AppInventorPassword, MinecraftAccount? Minecraft);
+        string? AppInventorPassword, MinecraftAccount? Minecraft)
+    {
+        /// <summary>The pupil's own lessons: the next and the following one.</summary>
+        public bool HasLesson(long lessonId) => lessonId == NextLessonId || lessonId == FollowingLessonId;
+    }
 
     public sealed record MinecraftAccount(string Login, string Password);
 
@@ -117,7 +121,7 @@ public sealed class SessionStore(StandInData data)
     public string? StarterFile(Person person, long lessonId, string extension)
     {
         var directory = data.PathOf("session", "starters", lessonId.ToString());
-        return lessonId == person.NextLessonId || lessonId == person.FollowingLessonId ? StarterFile(directory, extension) : null;
+        return person.HasLesson(lessonId) ? StarterFile(directory, extension) : null;
     }
 
     private static string? StarterFile(string directory, string extension)

@@ -1,7 +1,6 @@
 // Part of the stand-in for the school's online services (see Program.cs): the launcher's component
 // catalog and its downloads. Versions and revocations come from data/components/catalog.json; the
 // size, SHA-256 and download URL of each entry are computed from the file it names, on every request.
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace SchoolServices;
@@ -16,13 +15,14 @@ public static class CatalogRoutes
             var components = catalog.Components.ToDictionary(pair => pair.Key, pair =>
             {
                 var file = new FileInfo(data.PathOf("components", pair.Value.File));
+                var (sha256, size) = StandInData.Digest(file.FullName);
                 return new
                 {
                     pair.Value.Version,
                     FileName = file.Name,
                     Url = $"{request.Scheme}://{request.Host}/api/launcher/components/{pair.Key}/{pair.Value.Version}/{file.Name}",
-                    Size = file.Length,
-                    Sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file.FullName))),
+                    Size = size,
+                    Sha256 = sha256,
                     pair.Value.RevokedVersions,
                 };
             });

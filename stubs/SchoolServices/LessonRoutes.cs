@@ -3,7 +3,6 @@
 // stand-in answers once; starter files come from data/session/starters/<lessonId>/, with their
 // size and SHA-256 computed from the files; drive grants get a random account for eight hours.
 using System.Collections.Concurrent;
-using System.Security.Cryptography;
 
 namespace SchoolServices;
 
@@ -25,7 +24,7 @@ public static class LessonRoutes
             if (tool is not ("scratch" or "scratchjr" or "code-builder")) return SessionStore.Error(404, "LAUNCH_UNSUPPORTED");
             var person = session.Person;
             // A starter is launched only for the pupil's own next or following lesson that has one.
-            var lesson = request.LessonId is { } id && (id == person.NextLessonId || id == person.FollowingLessonId) ? store.LessonOf(id) : null;
+            var lesson = request.LessonId is { } id && person.HasLesson(id) ? store.LessonOf(id) : null;
             if (request.LessonId is not null && lesson?.Starters.Contains(tool) != true) return SessionStore.Error(409, "STARTER_UNAVAILABLE");
             var ticket = SessionStore.RandomToken();
             if (tool == "code-builder") return Results.Json(new { LaunchTicket = ticket, ExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5) });
@@ -43,10 +42,12 @@ public static class LessonRoutes
 
         string? Starter(SessionStore.Session session, long lessonId, string kind)
             => StarterExtensions.TryGetValue(kind, out var extension) ? store.StarterFile(session.Person, lessonId, extension) : null;
-        app.MapGet("/candidate/lessons/{lessonId:long}/starters/{kind}", (long lessonId, string kind, HttpRequest http) => store.WithSession(http, session
-            => Starter(session, lessonId, kind) is { } file
-                ? Results.Json(new { FileName = Path.GetFileName(file), Size = new FileInfo(file).Length, Sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))) })
-                : SessionStore.Error(404, "STARTER_UNAVAILABLE")));
+        app.MapGet("/candidate/lessons/{lessonId:long}/starters/{kind}", (long lessonId, string kind, HttpRequest http) => store.WithSession(http, session =>
+        {
+            if (Starter(session, lessonId, kind) is not { } file) return SessionStore.Error(404, "STARTER_UNAVAILABLE");
+            var (sha256, size) = StandInData.Digest(file);
+            return Results.Json(new { FileName = Path.GetFileName(file), Size = size, Sha256 = sha256 });
+        }));
         app.MapGet("/candidate/lessons/{lessonId:long}/starters/{kind}/file", (long lessonId, string kind, HttpRequest http) => store.WithSession(http, session
             => Starter(session, lessonId, kind) is { } file
                 ? Results.File(file, "application/octet-stream")

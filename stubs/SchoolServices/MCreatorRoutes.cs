@@ -5,9 +5,5 @@ namespace SchoolServices;
 public static class MCreatorRoutes
 {
     public static void MapMCreatorRoutes(this WebApplication app, StandInData data)
-        => app.MapGet("/mcreator/{name}", (string name) =>
-        {
-            var path = data.PathOf("mcreator", Path.GetFileName(name));
-            return File.Exists(path) ? Results.File(path, "application/zip") : Results.NotFound();
-        });
+        => app.MapGet("/mcreator/{name}", (string name) => data.Serve("mcreator", name, "application/zip"));
 }

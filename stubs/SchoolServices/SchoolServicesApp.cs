@@ -27,4 +27,15 @@ public sealed class StandInData(string directory)
     public string Directory { get; } = directory;
 
     public string PathOf(params string[] parts) => Path.Combine([Directory, .. parts]);
+
+    /// <summary>A served file's SHA-256 (lower-case hex) and size, computed from the file itself.</summary>
+    public static (string Sha256, long Size) Digest(string path)
+        => (Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))), new FileInfo(path).Length);
+
+    /// <summary>A file of one data subfolder by its bare name, never a path outside it.</summary>
+    public IResult Serve(string folder, string name, string contentType = "application/octet-stream")
+    {
+        var path = PathOf(folder, Path.GetFileName(name));
+        return File.Exists(path) ? Results.File(path, contentType) : Results.NotFound();
+    }
 }

@@ -1,7 +1,6 @@
 // Part of the stand-in for the school's online services (see Program.cs): the telemetry ingest,
 // which appends the events it accepts to telemetry-events.jsonl in the data folder, and the
 // managed assets, served from data/assets/<kind>.<extension> with their SHA-256 and size.
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace SchoolServices;
@@ -32,12 +31,11 @@ public static class TelemetryRoutes
             return Results.Ok(new { accepted });
         });
 
-        app.MapGet("/assets/{kind}", async (string kind) =>
+        app.MapGet("/assets/{kind}", (string kind) =>
         {
             if (FindAsset(data, kind) is not { } path) return Results.NotFound();
-            await using var stream = File.OpenRead(path);
-            var sha256 = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream));
-            return Results.Ok(new { sha256, size = stream.Length });
+            var (sha256, size) = StandInData.Digest(path);
+            return Results.Ok(new { sha256, size });
         });
 
         app.MapGet("/assets/{kind}/content", (string kind)

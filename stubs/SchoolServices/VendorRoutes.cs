@@ -1,7 +1,6 @@
 // Part of the stand-in for the school's online services (see Program.cs). It also stands in for
 // the two vendor hosts the launcher downloads from, the Roblox Studio deployment host and the
 // AnyDesk download host, serving the small sample files of data/vendor/ (not the vendors' programs).
-using System.Security.Cryptography;
 
 namespace SchoolServices;
 
@@ -16,7 +15,11 @@ public static class VendorRoutes
         // here at start, so a file the vendor host serves changed afterwards no longer verifies.
         var digests = (Directory.Exists(directory) ? Directory.EnumerateFiles(directory) : []).ToDictionary(
             file => Path.GetFileName(file),
-            file => new { sha256 = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(file))), size = new FileInfo(file).Length });
+            file =>
+            {
+                var (sha256, size) = StandInData.Digest(file);
+                return new { sha256, size };
+            });
         app.MapGet("/vendor-files/{name}", (string name) => digests.TryGetValue(name, out var digest) ? Results.Ok(digest) : Results.NotFound());
 
         // Roblox deployment host: the current Studio version is that of the newest installer.
@@ -24,14 +27,9 @@ public static class VendorRoutes
             .OrderByDescending(file => file.LastWriteTimeUtc)
             .Select(file => file.Name[..^StudioInstallerSuffix.Length])
             .FirstOrDefault() is { } version ? Results.Text(version) : Results.NotFound());
-        app.MapGet("/{name:regex(^version-\\w+-RobloxStudioInstaller\\.exe$)}", (string name) => Serve(directory, name));
+        app.MapGet("/{name:regex(^version-\\w+-RobloxStudioInstaller\\.exe$)}", (string name) => data.Serve("vendor", name));
 
         // AnyDesk download host: the portable build.
-        app.MapGet("/AnyDesk.exe", () => Serve(directory, "AnyDesk.exe"));
+        app.MapGet("/AnyDesk.exe", () => data.Serve("vendor", "AnyDesk.exe"));
     }
-
-    private static IResult Serve(string directory, string name)
-        => File.Exists(Path.Combine(directory, name))
-            ? Results.File(Path.Combine(directory, name), "application/octet-stream")
-            : Results.NotFound();
 }

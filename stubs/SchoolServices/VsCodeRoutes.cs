@@ -5,10 +5,5 @@ namespace SchoolServices;
 public static class VsCodeRoutes
 {
     public static void MapVsCodeRoutes(this WebApplication app, StandInData data) =>
-        app.MapGet("/learning-env/{file}", (string file) =>
-        {
-            // Only a bare file name of the vscode folder is served, never a path outside it.
-            var path = data.PathOf("vscode", Path.GetFileName(file));
-            return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
-        });
+        app.MapGet("/learning-env/{file}", (string file) => data.Serve("vscode", file));
 }
