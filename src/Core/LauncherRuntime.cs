@@ -37,13 +37,14 @@ internal sealed partial class LauncherRuntime : IDisposable
 
     /// <summary>
     /// The cached catalog unless a refresh is asked for. Each call checks it against what runs
-    /// here: a revoked launcher or component version blocks the launcher's components.
+    /// here: a revoked launcher or component version blocks the launcher's components. A revoked
+    /// running launcher still reads it while it offers a newer, unrevoked launcher to update to.
     /// </summary>
     public async Task<LauncherCatalog> GetCatalogAsync(bool refresh = false, CancellationToken cancellationToken = default)
     {
         var catalog = await LoadCatalogAsync(refresh, cancellationToken);
         var current = await Suites.ReadAsync();
-        foreach (var (id, entry) in catalog.Components) RefuseRevoked(id, entry, current?.Components.GetValueOrDefault(id)?.Version);
+        foreach (var (id, entry) in catalog.Components) RefuseRevoked(id, entry, current?.Components.GetValueOrDefault(id)?.Version, replaceable: true);
         return catalog;
     }
 
@@ -148,7 +149,9 @@ internal sealed partial class LauncherRuntime : IDisposable
 
     public async Task<string> DownloadMinecraftInstallerAsync(IProgress<double> progress, CancellationToken cancellationToken)
     {
-        var entry = Entry(await GetCatalogAsync(cancellationToken: cancellationToken), MinecraftInstallerId);
+        var catalog = await GetCatalogAsync(cancellationToken: cancellationToken);
+        RefuseRevoked("launcher", Entry(catalog, "launcher"));
+        var entry = Entry(catalog, MinecraftInstallerId);
         var installer = await InstallAsync(MinecraftInstallerId, entry, Store.PathOf(MinecraftInstallerId, entry.Version, entry.FileName), progress, NoStage, replace: false, mayReplaceInUse: false, cancellationToken);
         return installer.ExecutablePath;
     }
@@ -236,10 +239,13 @@ internal sealed partial class LauncherRuntime : IDisposable
         return _catalog;
     }
 
-    /// <summary>Refuses a revoked offered version, or installed one; the launcher's installed version is the running one.</summary>
-    private static void RefuseRevoked(string id, CatalogComponent entry, string? installed = null)
+    /// <summary>
+    /// Refuses a revoked offered version, or installed one; the launcher's installed version is the
+    /// running one, which <paramref name="replaceable"/> lets pass while a newer launcher is offered.
+    /// </summary>
+    private static void RefuseRevoked(string id, CatalogComponent entry, string? installed = null, bool replaceable = false)
     {
-        if (id == "launcher") installed = AppConfiguration.CurrentVersion.ToString(3);
+        if (id == "launcher") installed = replaceable && CompareWithRunning(entry.Version) > 0 ? null : AppConfiguration.CurrentVersion.ToString(3);
         if (!entry.RevokedVersions.Contains(entry.Version) && (installed is null || !entry.RevokedVersions.Contains(installed))) return;
         throw id == "launcher"
             ? new CatalogException("LAUNCHER_REVOKED", "Ta wersja TeldaRo została wycofana przez szkołę.")

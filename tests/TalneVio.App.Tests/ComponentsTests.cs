@@ -105,16 +105,7 @@ public sealed class ComponentsTests
     public async Task PreparationKeepsASoundComponentReplacesARevokedOrDamagedOneAndRefusesARevokedOffer()
     {
         using var runtime = FreshRuntime();
-        var catalogFile = Path.Combine(StandIn.DataDirectory, "components", "catalog.json");
-        var original = await File.ReadAllTextAsync(catalogFile);
-        async Task OfferAsync(string id, string version, string revoked)
-        {
-            var catalog = JsonNode.Parse(await File.ReadAllTextAsync(catalogFile))!;
-            catalog["components"]![id]!["version"] = version;
-            catalog["components"]![id]!["revokedVersions"] = new JsonArray(revoked);
-            await File.WriteAllTextAsync(catalogFile, catalog.ToJsonString());
-        }
-        async Task<string> RefusedAsync(Func<Task> action) => (await Assert.ThrowsAsync<CatalogException>(action)).Code;
+        var original = await File.ReadAllTextAsync(CatalogFile);
         try
         {
             var installed = await runtime.EnsureBundledSuiteAsync(NoStage, default);
@@ -132,12 +123,44 @@ public sealed class ComponentsTests
             await OfferAsync(Connect, "2.2.0", "2.2.0");
             Assert.Equal("COMPONENT_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
             Assert.Equal("COMPONENT_REVOKED", await RefusedAsync(() => runtime.EnsureBundledSuiteAsync(NoStage, default)));
-            await File.WriteAllTextAsync(catalogFile, original);
-            await OfferAsync("launcher", AppConfiguration.CurrentVersion.ToString(3), AppConfiguration.CurrentVersion.ToString(3));
-            Assert.Equal("LAUNCHER_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
         }
-        finally { await File.WriteAllTextAsync(catalogFile, original); }
+        finally { await File.WriteAllTextAsync(CatalogFile, original); }
     }
+
+    [Fact]
+    public async Task ARevokedLauncherStagesTheNewerOneOfferedAndIsRefusedWithoutOne()
+    {
+        using var runtime = FreshRuntime();
+        var original = await File.ReadAllTextAsync(CatalogFile);
+        var running = AppConfiguration.CurrentVersion.ToString(3);
+        try
+        {
+            await OfferAsync("launcher", "9.1.0", running);
+            await runtime.GetCatalogAsync(refresh: true);
+            var staged = await runtime.StageLauncherUpdateAsync(new Progress<double>(), default, NoStage);
+            Assert.Equal(Path.Combine(AppConfiguration.ComponentsDirectory, "launcher", "9.1.0", "TeldaRo.exe"), staged);
+            Assert.Equal((await runtime.GetCatalogAsync()).Components["launcher"].Sha256, await FileDigest.HashAsync(staged!, default));
+            // Components stay refused while the revoked version runs.
+            Assert.Equal("LAUNCHER_REVOKED", await RefusedAsync(() => runtime.EnsureComponentAsync(Connect, "TalneVio-connect.exe", new Progress<double>(), default, NoStage)));
+
+            await OfferAsync("launcher", "0.9.0", running);
+            Assert.Equal("LAUNCHER_REVOKED", await RefusedAsync(() => runtime.GetCatalogAsync(refresh: true)));
+            Assert.Equal("LAUNCHER_REVOKED", await RefusedAsync(() => runtime.StageLauncherUpdateAsync(new Progress<double>(), default, NoStage)));
+        }
+        finally { await File.WriteAllTextAsync(CatalogFile, original); }
+    }
+
+    private static string CatalogFile => Path.Combine(StandIn.DataDirectory, "components", "catalog.json");
+
+    private static async Task OfferAsync(string id, string version, string revoked)
+    {
+        var catalog = JsonNode.Parse(await File.ReadAllTextAsync(CatalogFile))!;
+        catalog["components"]![id]!["version"] = version;
+        catalog["components"]![id]!["revokedVersions"] = new JsonArray(revoked);
+        await File.WriteAllTextAsync(CatalogFile, catalog.ToJsonString());
+    }
+
+    private static async Task<string> RefusedAsync(Func<Task> action) => (await Assert.ThrowsAsync<CatalogException>(action)).Code;
 
     [Fact]
     public async Task RetentionKeepsWhatTheHealthyAndPreviousSuitesUseAndWhatRuns()
