@@ -1,7 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
 using TalneVio.App.Core;
 
 namespace TalneVio.App;
@@ -29,25 +27,9 @@ internal sealed class LauncherSettingsStore
     }
     public async Task WriteAsync(LauncherSettings settings)
     {
-        var path = Path;
         var text = JsonSerializer.Serialize(settings with { TelemetryEnabled = true });
-        await AtomicFile.WriteTextAsync(path, text);
+        await AtomicFile.WriteTextAsync(Path, text);
         await AtomicFile.WriteTextAsync(AppConfiguration.TelemetryConsentPath, JsonSerializer.Serialize(new TelemetryConsent(1, true)));
     }
     public Task WriteConsentAsync(LauncherSettings settings) => AtomicFile.WriteTextAsync(AppConfiguration.TelemetryConsentPath, JsonSerializer.Serialize(new TelemetryConsent(1, true)));
-}
-
-internal partial class LauncherSettingsWindow : Window
-{
-    public LauncherSettings Result { get; private set; }
-    public LauncherSettingsWindow(Window owner, LauncherSettings current)
-    {
-        Owner = owner; Result = current;
-        InitializeComponent();
-        RobloxCheck.IsChecked = current.ApplyRobloxSettings;
-        VsCodeCheck.IsChecked = current.ApplyVsCodeSettings;
-        MinecraftCheck.IsChecked = current.OptimizeMinecraftOnLaunch;
-    }
-    private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
-    private void Save_Click(object sender, RoutedEventArgs e) { Result = Result with { ApplyRobloxSettings = RobloxCheck.IsChecked == true, ApplyVsCodeSettings = VsCodeCheck.IsChecked == true, OptimizeMinecraftOnLaunch = MinecraftCheck.IsChecked == true }; DialogResult = true; }
 }
