@@ -11,9 +11,7 @@ internal sealed partial class LearningEnvironmentService : IDisposable
     private const string SchoolScriptsDirectory = @"C:\Users\Kursant\Desktop\Skrypty";
 
     private static readonly System.Text.Json.JsonSerializerOptions JsonOptions =
-        new(System.Text.Json.JsonSerializerDefaults.Web)
-        {
-        };
+        new(System.Text.Json.JsonSerializerDefaults.Web);
     private sealed record Asset(string Name, string Url, string Sha256, string? Version = null);
     private sealed record Manifest(string Version, Asset SchoolPackage, Asset DotnetSdk, Asset[] Dotnet8Packs,
         Asset Python, Asset Pygame, Asset[] Extensions);
@@ -831,8 +829,6 @@ internal sealed partial class LearningEnvironmentService : IDisposable
             // Do not fall back to the private per-user runtime: a school image error must not
             // create a second, incompatible installation.
             if (!File.Exists(SystemEditor))
-                // Do not fall back to the private per-user runtime: a school image
-                // error must not create a second, incompatible installation.
                 throw new InvalidOperationException("Brak systemowego Visual Studio Code na komputerze szkolnym. Zgłoś to administratorowi.");
             if (applySettingsTemplate)
                 WriteSchoolEditorSettings(settingsTemplatePath);

@@ -60,8 +60,7 @@ public partial class MainWindow : Window
             // Copying into a local gives the lambda a non-null reference that stays fixed even if
             // access is reassigned.
             var opened = access;
-            var cancellationToken = _lifetime.Token;
-            await Task.Run(() => _groupDrive.MapAndOpen(opened.UncPath, opened.ServicePath, opened.Username, opened.Password), cancellationToken);
+            await Task.Run(() => _groupDrive.MapAndOpen(opened.UncPath, opened.ServicePath, opened.Username, opened.Password), _lifetime.Token);
             auditStatus = "success";
             SetStatus("Otworzono dysk grupowy w Eksploratorze plików.");
         }
